@@ -317,6 +317,9 @@ internal static class BedSleep
         }
     }
 
+    /// <summary>Forgets every captive held in a bed (world reset).</summary>
+    public static void Clear() => _asleep.Clear();
+
     private static void Seat(Human cap, Bed bed, bool queueAnim)
     {
         try

@@ -433,7 +433,7 @@ namespace AshChains
 		{
 			var c = NearestCaptive();
 			if (c == null) { ChainsMod.Log("[dev] no captive to recruit"); return; }
-			CaptiveState.Release(c, FactionDecOf.Player, joinAsColonist: true);
+			CaptiveState.Release(c, FactionDecOf.Player, healUp: true);
 			ChainsMod.Log($"[dev] recruited {c}");
 		}
 
@@ -474,6 +474,19 @@ namespace AshChains
 			// The destination is the anchor's tile. The two false flags mark a carry rather than
 			// the hold that HoldNearestCaptive starts.
 			CarryManager.StartJob(other, cap, anchor.PositionWorld.ToMapSpace(), false, false);
+		}
+
+		/// <summary>Have the free colonist nearest the SELECTED captive carry them to a given tile.</summary>
+		public static void CarryNearestCaptiveTo(Vector3I dest)
+		{
+			if (!(NearestCaptive() is Human cap)) { ChainsMod.Log("[dev] no captive to carry"); return; }
+			var map = World.Active?.ActiveMap;
+			var other = map == null ? null : map.GetSpawnedEntities<Human>()
+				.Where(h => h.Faction == FactionDecOf.Player && !(h.Health?.IsDowned ?? true) && h != cap)
+				.OrderBy(h => h.PositionWorld.DistanceSquaredTo(cap.PositionWorld))
+				.FirstOrDefault();
+			if (other == null) { ChainsMod.Log("[dev] no available colonist to carry"); return; }
+			CarryManager.StartJob(other, cap, dest, false, false);
 		}
 
 		/// <summary>Drop every outstanding carry job.</summary>

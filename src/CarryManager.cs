@@ -27,6 +27,12 @@ internal static class CarryManager
 
     public static bool AnyCarrying => CarryCore.AnyCarrying;
 
+    public static bool TryGetCarrierRoot(Human captive, out Node3D carrierRoot) => CarryCore.TryGetCarrierRoot(captive, out carrierRoot);
+
+    public static bool IsDrapedSkeleton(Skeleton3D skel) => CarryCore.IsDrapedSkeleton(skel);
+
+    internal static void NoteForeignOrder(Agent agent, Ascent.AI.Task task) => CarryCore.NoteForeignOrder(agent, task);
+
     /// <summary>
     /// The walk heads for the bed's own tile, confined to the bed's room when that room is
     /// enclosed. The bed is recorded as claimed only after the job has started.

@@ -25,6 +25,8 @@ namespace AshChains
         public static readonly Vector3 DefaultRotDeg = new Vector3(-7f, 180f, 26f); // shallow lean across the shoulder
         public static Vector3 OffsetPos = DefaultPos;
         public static Vector3 OffsetRotDeg = DefaultRotDeg;
+        // Camera zoom while following a carry; 0 leaves the camera alone.
+        public static float CamFollowZoom;
 
         // ---------------------------------------------------------------------
 
@@ -111,7 +113,9 @@ namespace AshChains
 
                 // Orthonormalize so repeated per-frame derivation can't shear or
                 // accumulate scale through the chain.
-                rn.GlobalTransform = carrierRoot.GlobalTransform.Orthonormalized() * Offset();
+                rn.GlobalTransform = carrierRoot.GlobalTransform.Orthonormalized() * Offset() * CarryWobble.Sway(captive);
+                if (CamFollowZoom > 0f)
+                    Ascent.Maps.CameraManager.OverridePositionAndRotation(carrierRoot.GlobalTransform.Origin, null, CamFollowZoom, true);
             }
             catch { }
         }

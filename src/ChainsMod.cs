@@ -121,6 +121,7 @@ public static class ChainsMod
                 FeedManager.OnTick();
                 PrisonerNeeds.OnTick();
                 Escape.OnTick();
+                CaptureDevFile.OnTick();
             });
 
             // A settings failure is logged, not fatal.

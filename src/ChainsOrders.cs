@@ -113,7 +113,7 @@ internal sealed class AshOrderWorker : TaskWorker
                         // cannot take the job.
                         if (car is null || car == victim || car.Faction != FactionDecOf.Player
                             || (car.Health?.IsDowned ?? true)) { ChainsMod.Log("[order] capture: no valid colonist to go and get them"); return; }
-                        CarryManager.StartJobToBed(car, victim, bed, subdue: true);
+                        CarryManager.StartJobToBed(car, victim, bed, captureOnArrival: true);
                     }
                     catch (System.Exception e) { ChainsMod.Log("[order] capture failed: " + e.Message); }
                 },

@@ -25,12 +25,12 @@ namespace AshChains
     /// The carrier is given WALK orders (TaskMove, not a raw MoveTo), so vanilla
     /// pathfinding routes them.
     /// </summary>
-    internal static class CarryManager
+    internal static class CarryCore
     {
         const double MaxCarryGameSeconds = 10800d;   // 3 game-hours
         const int MaxReissues = 30;
 
-        static readonly List<Job> _jobs = new List<Job>();
+        static readonly List<CarryJob> _jobs = new List<CarryJob>();
 
         // ---- prisoner bedding claim --------------------------------------------
         // "This bed is spoken for." A prisoner bedding task asks this before
@@ -48,12 +48,12 @@ namespace AshChains
         /// <summary>Is this agent the captive of an active carry job?</summary>
         public static bool IsCarrying(Agent captive)
         {
-            return _jobs.Any(j => j.Captive == captive);
+            return _jobs.Any(j => j.Body == captive);
         }
 
-        public static Human CarriedBy(Agent carrier)
+        public static Agent CarriedBy(Agent carrier)
         {
-            return _jobs.FirstOrDefault(j => j.Carrier == carrier)?.Captive;
+            return _jobs.FirstOrDefault(j => j.Carrier == carrier)?.Body;
         }
 
         /// <summary>Any job in its LOAD phase — a carrier walking a downed
@@ -68,7 +68,7 @@ namespace AshChains
             for (int i = 0; i < _jobs.Count; i++)
             {
                 var j = _jobs[i];
-                if (j.Phase == 1 && j.Captive == captive)
+                if (j.Phase == 1 && j.Body == captive)
                 {
                     // The root is cached at pickup and can be null; with no root the captive is
                     // simply not drawn on the carrier this frame.
@@ -92,57 +92,16 @@ namespace AshChains
 
         // ---- public API -------------------------------------------------------
 
-        /// <summary>Carry a captive to a bed, bounded to the bed's enclosed room
-        /// (if any), and claim that bed for the job.</summary>
-        public static bool StartJobToBed(Agent carrier, Human captive, Bed bed, bool captureOnArrival = false)
-        {
-            if (bed == null) return false;
-            HashSet<Vector3I> cell = RoomTilesOf(bed);
-            if (!StartJob(carrier, captive, bed.PositionWorld.ToMapSpace(), false, captureOnArrival, cell))
-                return false;
-            // The job just added is the last one for this captive, because StartJob has already
-            // removed any older job for them.
-            Job job = _jobs.LastOrDefault(j => j.Captive == captive);
-            if (job != null) job.ClaimedBed = bed;
-            return true;
-        }
-
-        /// <summary>Tiles of the bed's room if it is enclosed, else null.</summary>
-        static HashSet<Vector3I> RoomTilesOf(Bed bed)
-        {
-            try
-            {
-                Room room = RoomQuery.RoomOf(bed);
-                if (room == null || !RoomQuery.IsEnclosed(room)) return null;
-                return new HashSet<Vector3I>(room.Tiles());
-            }
-            catch
-            {
-                return null;
-            }
-        }
-
         /// <summary>Carry a captive: walk to them, pick them up, carry, and place.
         /// <paramref name="hold"/> = "Carry somewhere" — walk to <paramref name="dest"/>
         /// and STAND THERE, keeping the captive over the shoulder, until the job
-        /// is cancelled. No auto-place.</summary>
-        public static bool StartJob(Agent carrier, Human captive, Vector3I dest, bool hold = false,
-                                     bool captureOnArrival = false,
-                                     HashSet<Vector3I> cell = null)
+        /// is cancelled. No auto-place. <paramref name="configure"/> fills in the job's
+        /// callbacks before it starts; <paramref name="drape"/> resolves the captive's skeleton
+        /// for DrapePosePatch at pickup. Returns null when the carry is refused.</summary>
+        public static CarryJob Start(Agent carrier, Agent captive, Vector3I dest, bool hold,
+                                     HashSet<Vector3I> cell, Action<CarryJob> configure, bool drape)
         {
-            if (carrier == null || captive == null) return false;
-            if (!captureOnArrival && !CaptiveState.IsCaptive(captive))
-            {
-                ChainsMod.Log("[carry] target is not a captive");
-                return false;
-            }
-            // REACHABILITY PROBE: without it an agent can be sent to a captive
-            // they can never reach and spend the whole budget failing.
-            if (captureOnArrival && !carrier.PathFinder.IsPathReachable(captive.PositionWorld))
-            {
-                ChainsMod.Log($"[capture] {carrier} cannot reach {captive} — no capture");
-                return false;
-            }
+            if (carrier == null || captive == null) return null;
 
             // The bed tile itself is usually NOT standable (a furniture/utility
             // slot). Carrying TO the bed means: walk to a reachable tile ADJACENT
@@ -158,24 +117,24 @@ namespace AshChains
                 ChainsMod.Log("[carry] cannot reach " + dest + " from INSIDE the cell — refusing " +
                               "(a prisoner is not delivered through a wall). Check the bed has a " +
                               "standable, reachable tile beside it in the room.");
-                return false;
+                return null;
             }
             if (approach != dest)
                 ChainsMod.Log($"[carry] bed tile {dest} not standable → carrier approaches " +
                               $"{approach}, captive placed on {dest}");
 
             // One job per carrier; re-issuing replaces the old one.
-            _jobs.RemoveAll(j => j.Carrier == carrier || j.Captive == captive);
+            _jobs.RemoveAll(j => j.Carrier == carrier || j.Body == captive);
 
-            var job = new Job
+            var job = new CarryJob
             {
                 Carrier      = carrier,
-                Captive      = captive,
+                Body         = captive,
                 Dest         = approach,    // where the CARRIER walks
                 PlaceTile    = dest,        // where the CAPTIVE is put down (the bed)
                 Phase        = 0,           // walk to the captive first
                 Hold         = hold,
-                CaptureOnArrival = captureOnArrival,
+                Drape        = drape,
                 Cell         = cell,        // carrier → captive both inside this cell
                 StartSeconds = CaptiveState.NowSeconds(),
                 WasDrafted   = carrier.Combat?.IsDrafted ?? false,
@@ -183,16 +142,17 @@ namespace AshChains
 
             // The walk is issued before the job is added, so ForeignOrder is never set by this
             // order even if it goes through the foreign-order hook.
+            configure?.Invoke(job);
             IssueMove(job, captive.PositionWorld);   // Phase 0: go TO the captive
             _jobs.Add(job);
 
             ChainsMod.Log($"[carry] {carrier} ordered to carry {captive} to {dest}");
-            return true;
+            return job;
         }
 
         // ---- movement orders ----------------------------------------------------
 
-        static void IssueMove(Job job, Vector3 targetWorld)
+        static void IssueMove(CarryJob job, Vector3 targetWorld)
         {
             job.Move = Orders.Give(job.Carrier, new TaskMove(job.Carrier, targetWorld, false, false));
         }
@@ -213,7 +173,7 @@ namespace AshChains
         /// NOT an override; the walk is simply re-issued. Real overrides are: a
         /// foreign player order, a draft flip, a mental state, or the carrier
         /// stopping to tend injuries.</summary>
-        static bool Overridden(Job job)
+        static bool Overridden(CarryJob job)
         {
             Agent a = job.Carrier;
             if (job.ForeignOrder) return true;                          // player redirected — real override
@@ -236,7 +196,7 @@ namespace AshChains
 
             for (int i = _jobs.Count - 1; i >= 0; i--)
             {
-                Job job = _jobs[i];
+                CarryJob job = _jobs[i];
 
                 if (!Valid(job))
                 {
@@ -259,7 +219,7 @@ namespace AshChains
                 // know when they've arrived at the destination.
                 var carrierTile = job.Carrier.PositionWorld.ToMapSpace();
                 var targetTile  = job.Phase == 0
-                    ? job.Captive.PositionWorld.ToMapSpace()
+                    ? job.Body.PositionWorld.ToMapSpace()
                     : job.Dest;
 
                 // THE KEY STEP (Phase 1 only): while carrying, the captive rides
@@ -269,7 +229,7 @@ namespace AshChains
                 {
                     // Moving the captive only on a tile change keeps this from issuing a move
                     // every tick while the carrier stands still or walks within one tile.
-                    job.Captive.MoveTo(job.Carrier.PositionWorld);
+                    job.Body.MoveTo(job.Carrier.PositionWorld);
                     job.LastCarrierTile = carrierTile;
                 }
 
@@ -284,38 +244,15 @@ namespace AshChains
                 {
                     if (job.Phase == 0)
                     {
-                        // ---- The carrier has REACHED the captive. For a capture,
-                        // run the subdue check first (a failed subdue turns the
-                        // captive hostile and aborts), then take them prisoner.
-                        if (job.CaptureOnArrival)
+                        // ---- The carrier has REACHED the captive. The job's own arrival
+                        // step runs first (a capture walk subdues and takes them there);
+                        // a reason back abandons the job.
+                        string refused = job.OnReach?.Invoke(job);
+                        if (refused != null)
                         {
-                            if (Subdue.NeedsCheck(job.Captive))
-                            {
-                                if (job.Carrier is Human dayCarrier)
-                                {
-                                    if (!Subdue.TrySubdue(dayCarrier, job.Captive))
-                                    {
-                                        Subdue.TurnOnThem(job.Captive, dayCarrier);
-                                        Abort(job, "subdue failed — they turned on us");
-                                        _jobs.RemoveAt(i);
-                                        continue;
-                                    }
-                                    Subdue.GrantExperience(dayCarrier);
-                                    Subdue.KnockOut(job.Captive);
-                                }
-                            }
-                            // Capture runs after a successful subdue or when no check is needed; a
-                            // carrier who is not a Human skips the subdue check entirely.
-                            if (!CaptiveState.Capture(job.Captive))
-                            {
-                                Abort(job, "capture failed on arrival");
-                                _jobs.RemoveAt(i);
-                                continue;
-                            }
-                            // Cleared so Valid stops asking whether the captive is a subdue target
-                            // and instead requires that they are now a captive.
-                            job.CaptureOnArrival = false;
-                            ChainsMod.Log($"[capture] {job.Carrier} reached {job.Captive} and took them prisoner");
+                            Abort(job, refused);
+                            _jobs.RemoveAt(i);
+                            continue;
                         }
                         // Arrived at the captive → pick them up. Move them to our
                         // tile, then set out.
@@ -328,17 +265,17 @@ namespace AshChains
                         job.CarrierRoot = CarryVisualPatch.GetCarrierRoot(job.Carrier);
                         // Resolve the captive's Skeleton3D ONCE so DrapePosePatch never
                         // searches for it per frame.
-                        job.Skeleton = DrapePosePatch.GetSkeleton(job.Captive);
+                        job.Skeleton = job.Drape ? DrapePosePatch.GetSkeleton(job.Body) : null;
                         // The captive is put on the carrier's position now, before the first tile
                         // change, so they leave the ground at pickup rather than a tick later.
-                        job.Captive.MoveTo(job.Carrier.PositionWorld);
+                        job.Body.MoveTo(job.Carrier.PositionWorld);
 
                         // Walk to the destination (the approach tile beside the bed).
                         if (!job.Hold) IssueMove(job, job.Dest.ToWorldSpace());
                         // The re-issue count restarts for the second walk, so each phase gets up
                         // to MaxReissues re-issues of its own.
                         job.Reissues = 0;
-                        ChainsMod.Log($"[carry] {job.Carrier} picked up {job.Captive} — {(job.Hold ? "HOLDING" : "moving to dest")} (carrierRoot={job.CarrierRoot != null} skeleton={job.Skeleton != null})");
+                        ChainsMod.Log($"[carry] {job.Carrier} picked up {job.Body} — {(job.Hold ? "HOLDING" : "moving to dest")} (carrierRoot={job.CarrierRoot != null} skeleton={job.Skeleton != null})");
                     }
                     else if (!job.Hold)
                     {
@@ -357,7 +294,7 @@ namespace AshChains
                     // tick) rather than abort.
                     bool realOverride = Overridden(job);
                     Task curT = job.Carrier.ActiveTask;
-                    ChainsMod.Log($"[carry] {(job.CaptureOnArrival ? "approach" : "carry")} interrupted: active={curT?.GetType().Name ?? "null"} " +
+                    ChainsMod.Log($"[carry] {job.Word} interrupted: active={curT?.GetType().Name ?? "null"} " +
                                   $"foreignOrder={job.ForeignOrder} drafted={job.Carrier.Combat?.IsDrafted} reissues={job.Reissues} " +
                                   $"-> {(realOverride ? "ABORT (real override)" : "re-issue")}");
                     if (realOverride)
@@ -382,7 +319,7 @@ namespace AshChains
                         {
                             // The walk target follows the current phase: the captive's live
                             // position in Phase 0, the approach tile in Phase 1.
-                            IssueMove(job, job.Phase == 0 ? job.Captive.PositionWorld : job.Dest.ToWorldSpace());
+                            IssueMove(job, job.Phase == 0 ? job.Body.PositionWorld : job.Dest.ToWorldSpace());
                         }
                     }
                 }
@@ -406,6 +343,9 @@ namespace AshChains
         {
             return Reachable(tile);
         }
+
+        /// <summary>Where a carrier stands to put a body on <paramref name="tile"/>.</summary>
+        public static Vector3I StandBeside(Vector3I tile) => Reachable(tile);
 
         /// <summary>
         /// The carry destination is often NOT standable: a bed tile holds that
@@ -442,27 +382,25 @@ namespace AshChains
 
         /// <summary>Validity check. A job dies (captive left in place) if
         /// the carrier is no longer in a workable state.</summary>
-        static bool Valid(Job job)
+        static bool Valid(CarryJob job)
         {
             Agent a = job.Carrier;
-            Human c = job.Captive;
+            Agent c = job.Body;
             if (a == null || c == null)                                 return false;
             if (a.Map == null || c.Map == null)                         return false;            // despawned/unloaded
             if (a.Health?.IsDowned ?? true)                             return false;           // carrier knocked out
             // Drafted or not, the carrier must still belong to the player; a carrier who changes
             // faction drops the job.
             if (a.Faction != FactionDecOf.Player)                      return false;    // player's own agent, any drafted state
-            // While the captive is still being approached for capture they are not a captive yet,
-            // so only whether they can be targeted is checked.
-            if (job.CaptureOnArrival) return Subdue.CanTarget(c);
-            if (!CaptiveState.IsCaptive(c))                             return false;           // already freed/restored
-            return true;
+            // The job's own check: a capture walk asks whether the target can still be taken,
+            // a carry whether the body is still a captive.
+            return job.StillValid == null || job.StillValid(job);
         }
 
         /// <summary>Put the captive down on their FINAL tile — the bed, or the
         /// carrier's tile if the bed tile has no ground — and reset their
         /// render node to the ground.</summary>
-        static void Place(Job job)
+        static void Place(CarryJob job)
         {
             Map map = World.Active?.ActiveMap;
             // PlaceTile = the bed. Only use the carrier's tile if the bed tile has
@@ -471,20 +409,20 @@ namespace AshChains
             Vector3I tile = job.PlaceTile;
             // The cell check uses the carrier's tile at arrival, since that tile is where
             // placement falls back to when the bed tile has no ground.
-            if (job.Cell != null && !job.Cell.Contains(job.Carrier.PositionWorld.ToMapSpace())) { ChainsMod.Log("[carry] ★ refusing to place " + job.Captive?.Name?.ShortName + " — the carrier is OUTSIDE the cell. A prisoner is not delivered through a wall. THIS IS A BUG: the approach tile should already have been inside the room."); return; }
+            if (job.Cell != null && !job.Cell.Contains(job.Carrier.PositionWorld.ToMapSpace())) { ChainsMod.Log("[carry] ★ refusing to place " + (job.Body as Human)?.Name?.ShortName + " — the carrier is OUTSIDE the cell. A prisoner is not delivered through a wall. THIS IS A BUG: the approach tile should already have been inside the room."); return; }
             // The bed tile is used whenever it has ground support, even if it is not walkable;
             // only with no ground or no map does placement fall back to the carrier's tile.
             if (map == null || !map.HasGroundSupportAt(tile))
                 tile = job.Carrier.PositionWorld.ToMapSpace();
-            job.Captive.MoveTo(tile.ToWorldSpace());
-            CarryVisualPatch.ResetToGround(job.Captive);
-            ChainsMod.Log($"[carry] placed {job.Captive} at {tile}");
+            job.Body.MoveTo(tile.ToWorldSpace());
+            CarryVisualPatch.ResetToGround(job.Body);
+            ChainsMod.Log($"[carry] placed {job.Body} at {tile}");
         }
 
-        static void Abort(Job job, string why)
+        static void Abort(CarryJob job, string why)
         {
-            CarryVisualPatch.ResetToGround(job.Captive);
-            ChainsMod.Log($"[carry] aborted ({why}) — {job.Captive} left at {job.Captive?.PositionWorld.ToMapSpace()}");
+            CarryVisualPatch.ResetToGround(job.Body);
+            ChainsMod.Log($"[carry] aborted ({why}) — {job.Body} left at {job.Body?.PositionWorld.ToMapSpace()}");
         }
 
         /// <summary>Cancel a captive's in-progress job (if any, in either phase)
@@ -494,8 +432,8 @@ namespace AshChains
             if (captive == null) return;
             for (int i = _jobs.Count - 1; i >= 0; i--)
             {
-                if (_jobs[i].Captive != captive) continue;
-                CarryVisualPatch.ResetToGround(_jobs[i].Captive);
+                if (_jobs[i].Body != captive) continue;
+                CarryVisualPatch.ResetToGround(_jobs[i].Body);
                 _jobs.RemoveAt(i);
             }
             // Keeps the flag right straight away instead of waiting for the next tick, so the
@@ -506,40 +444,43 @@ namespace AshChains
         /// <summary>Clear all jobs (world reset).</summary>
         public static void Clear()
         {
-            foreach (Job job in _jobs)
+            foreach (CarryJob job in _jobs)
             {
-                CarryVisualPatch.ResetToGround(job.Captive);
+                CarryVisualPatch.ResetToGround(job.Body);
             }
             _jobs.Clear();
             AnyCarrying = false;
         }
+    }
 
-        class Job
-        {
-            public Agent Carrier;
-            public Human Captive;
-            public Vector3I Dest;
-            public Vector3I PlaceTile;
-            public int Phase;            // 0 = walking to captive, 1 = walking to dest
-            public Task Move;
-            public Vector3I LastCarrierTile;
-            public double StartSeconds;
-            public int Reissues;
-            public bool Hold;                 // "Carry somewhere": stand at dest — never auto-place
-            public Node3D CarrierRoot;        // cached ONCE at the Phase 0→1
-            // Resolved ONCE at the Phase 0→1 transition (alongside CarrierRoot) and given to
-            // DrapePosePatch, so it never searches for the skeleton per frame.
-            public Skeleton3D Skeleton;
-            public Bed ClaimedBed;            // the bed THIS job is carrying to (null = no bed
-                                              //  claimed) — see CarryManager.IsBedClaimed
-            public bool WasDrafted;      // drafted state at job start — separates a player draft flip from the engine's idle wander
-            public bool ForeignOrder;    // a foreign order was issued (NoteForeignOrder sets it) — the TRUE override signal
-            public bool CaptureOnArrival; // true while walking TO a captive we have not yet subdued —
-                                          // the combat check fires ONLY on arrival
-            // BOUND: when set, the carrier's approach tile and the carrier's tile
-            // at placement must both lie in THIS set — the bed's room. null when
-            // the bed is not in an enclosed room, or for carries without a bed.
-            public HashSet<Vector3I> Cell;
-        }
+    internal sealed class CarryJob
+    {
+        public Agent Carrier;
+        public Agent Body;
+        public Vector3I Dest;
+        public Vector3I PlaceTile;
+        public int Phase;            // 0 = walking to captive, 1 = walking to dest
+        public Task Move;
+        public Vector3I LastCarrierTile;
+        public double StartSeconds;
+        public int Reissues;
+        public bool Hold;                 // "Carry somewhere": stand at dest — never auto-place
+        public Node3D CarrierRoot;        // cached ONCE at the Phase 0→1
+        // Resolved ONCE at the Phase 0→1 transition (alongside CarrierRoot) and given to
+        // DrapePosePatch, so it never searches for the skeleton per frame.
+        public Skeleton3D Skeleton;
+        public Bed ClaimedBed;            // the bed THIS job is carrying to (null = no bed
+                                          //  claimed) — see CarryCore.IsBedClaimed
+        public bool WasDrafted;      // drafted state at job start — separates a player draft flip from the engine's idle wander
+        public bool ForeignOrder;    // a foreign order was issued (NoteForeignOrder sets it) — the TRUE override signal
+        public bool Drape;           // resolve the body's skeleton at pickup for DrapePosePatch
+        public object Tag;           // the caller's own state for this job
+        public string Word = "carry";   // what the log calls this walk
+        public Func<CarryJob, bool> StillValid;   // false ends the job
+        public Func<CarryJob, string> OnReach;    // at the body; a reason back abandons the job
+        // BOUND: when set, the carrier's approach tile and the carrier's tile
+        // at placement must both lie in THIS set — the bed's room. null when
+        // the bed is not in an enclosed room, or for carries without a bed.
+        public HashSet<Vector3I> Cell;
     }
 }

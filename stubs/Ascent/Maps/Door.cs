@@ -1,0 +1,28 @@
+// Stand-in for the game's doors: the entity standing in each door tile ('+' in map text). Not the real game.
+using Ascent.Entities;
+
+namespace Ascent.Maps
+{
+    public partial class DoorDec : StaticEntityDec
+    {
+        public override Entity MakeEntity() => new Door(this);
+    }
+
+    /// <summary>A door: walkable, and a room boundary (the tile under it is a door tile).</summary>
+    public partial class Door : StaticEntity
+    {
+        public Door(DoorDec dec) : base(dec) { }
+
+        internal static DoorDec DefaultDec
+        {
+            get
+            {
+                var d = global::Dec.Database<DoorDec>.Get("Door");
+                if (d != null) return d;
+                d = global::Dec.Database.Create<DoorDec>("Door");
+                d.Label = "door";
+                return d;
+            }
+        }
+    }
+}
