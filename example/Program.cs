@@ -214,7 +214,7 @@ namespace Example
                     Console.WriteLine("loaded " + Rest(1));
                     break;
                 }
-                case "clipboard": Console.WriteLine(DisplayServer.ClipboardGet()); break;
+                case "clipboard": { var c = DisplayServer.ClipboardGet(); Console.WriteLine(string.IsNullOrEmpty(c) ? "(clipboard empty)" : c); break; }
                 default: Console.WriteLine("unknown command: " + p[0]); break;
             }
         }

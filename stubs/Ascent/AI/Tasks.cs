@@ -205,10 +205,12 @@ namespace Ascent.AI
         }
     }
 
-    /// <summary>Fight an agent until they are down, dead or gone: close in and strike, again and
-    /// again (the target may move).</summary>
+    /// <summary>Fight an agent until they are down, dead or gone: shoot from up to ShootRange
+    /// tiles with a ranged weapon that has ammo, else close in and strike, again and again (the
+    /// target may move).</summary>
     public partial class TaskFight : Task
     {
+        public const float ShootRange = 12f;
         protected readonly Agent target;
 
         public TaskFight(Agent agent, Agent target) : base(agent)
@@ -224,7 +226,11 @@ namespace Ascent.AI
             if (Agent.Combat != null) Agent.Combat.AttackTarget = target;
             while (target != null && !target.IsDestroyed && target.IsSpawned && !(target.Health?.IsDowned ?? true))
             {
-                if (!TaskUtility.IsNextTo(Agent.PositionWorld.ToMapSpace(), target.PositionWorld.ToMapSpace()))
+                var gun = Agent.Inventory?.PrimaryWeapon;
+                if (gun?.WeaponDec != null && gun.WeaponDec.IsRanged && gun.HasAmmoAvailable
+                    && Agent.PositionWorld.DistanceTo(target.PositionWorld) <= ShootRange)
+                    yield return new ToilShoot(Agent, target, gun);
+                else if (!TaskUtility.IsNextTo(Agent.PositionWorld.ToMapSpace(), target.PositionWorld.ToMapSpace()))
                     yield return new ToilMove(Agent, target, PathEndBehavior.Adjacent, stopWhenAdjacent: true);
                 else
                     yield return new ToilMeleeAttack(Agent, target);
@@ -263,7 +269,7 @@ namespace Ascent.AI
         }
     }
 
-    /// <summary>Walk to an item and pick up some of it into the hands.</summary>
+    /// <summary>Walk to an item and put some of it into the inventory.</summary>
     public partial class TaskPickUp : Task
     {
         private readonly Item item;
@@ -283,7 +289,7 @@ namespace Ascent.AI
         {
             ReservationManager.ReserveFor(item, Agent);
             yield return new ToilMove(Agent, item.PositionWorld, PathEndBehavior.Adjacent);
-            yield return new ToilPickUpHaul(Agent, item, Math.Max(1, Math.Min(count, item.StackCount)));
+            yield return new ToilPickUp(Agent, item, count);
         }
 
         protected override void OnEnded(bool succeeded)

@@ -98,6 +98,25 @@ namespace Ascent.AI
         }
     }
 
+    /// <summary>Puts part of a stack (or all of it) within reach into the agent's inventory.</summary>
+    public partial class ToilPickUp : Toil
+    {
+        private readonly Item item;
+        private readonly int count;
+
+        public ToilPickUp(Agent agent, Item item, int count) : base(agent) { this.item = item; this.count = count; }
+
+        public override bool DoWork(double deltaTime)
+        {
+            if (item == null || item.IsDestroyed || !item.IsSpawned) return Fail("nothing to pick up");
+            if (!TaskUtility.IsNextTo(Agent.PositionWorld.ToMapSpace(), item.PositionWorld.ToMapSpace()))
+                return Fail(item.ShortNameOrLabel + " is out of reach");
+            if (Agent.Inventory == null) return Fail("cannot carry");
+            Agent.Inventory.AddItem(item.SplitOff(Math.Max(1, Math.Min(count, item.StackCount))));
+            return true;
+        }
+    }
+
     /// <summary>Eats a food item (held or within reach): after EatMinutes the food need rises by
     /// the item's nutrition times its count and the item is used up.</summary>
     public partial class ToilEat : Toil
@@ -250,13 +269,15 @@ namespace Ascent.AI
             if (!TaskUtility.IsNextTo(Agent.PositionWorld.ToMapSpace(), target.PositionWorld.ToMapSpace())) return true;
             Progress += (float)deltaTime;
             float skill = Agent.Skills?.GetLevel(SkillDecOf.Melee) ?? 0;
+            var blade = Agent.Inventory?.PrimaryWeapon?.WeaponDec;
+            if (blade != null && blade.IsRanged) blade = null;
             if (GD.Randf() < 0.6f + 0.02f * skill)
             {
                 target.Health?.Damage(new DamageData
                 {
-                    Amount = 4f + 0.3f * skill,
+                    Amount = (blade?.Damage ?? 4f) + 0.3f * skill,
                     Penetration = 10f,
-                    Type = Database<DamageTypeDec>.Get("Slashing"),
+                    Type = blade?.DamageType ?? Database<DamageTypeDec>.Get("Slashing"),
                     ReportLabel = "melee strike by " + Agent.ShortNameOrLabel,
                 });
             }
@@ -265,13 +286,62 @@ namespace Ascent.AI
             return true;
         }
 
-        private void FightBack()
+        internal void FightBack() => FightBack(Agent, target);
+
+        /// <summary>An attacked agent who is free to act turns on the attacker (ahead of what it
+        /// was doing).</summary>
+        internal static void FightBack(Agent attacker, Agent target)
         {
             if (target.IsDestroyed || (target.Health?.IsDowned ?? true) || target.Tasks == null) return;
             if ((target.Combat?.IsDrafted ?? false) || (target.Mental?.InMentalState ?? false)) return;
             var t = target.ActiveTask;
-            if ((t is TaskFight || t is TaskMeleeAttack) && Equals(t.Target, Agent)) return;
-            target.Tasks.Insert(new TaskFight(target, Agent));
+            if ((t is TaskFight || t is TaskMeleeAttack) && Equals(t.Target, attacker)) return;
+            target.Tasks.Insert(new TaskFight(target, attacker));
+        }
+    }
+
+    /// <summary>One shot with a ranged weapon: uses up one round of its ammo (inventory first, then
+    /// hands); hit chance falls with distance; damage is the weapon's.</summary>
+    public partial class ToilShoot : Toil
+    {
+        private readonly Agent target;
+        private readonly Weapon gun;
+
+        public ToilShoot(Agent agent, Agent target, Weapon gun) : base(agent) { this.target = target; this.gun = gun; }
+
+        public override bool DoWork(double deltaTime)
+        {
+            if (target == null || target.IsDestroyed || !target.IsSpawned) return Fail("the target is gone");
+            var dec = gun?.WeaponDec;
+            if (dec == null || !dec.IsRanged || !TakeRound(dec.Ammo)) return true;
+            Progress += (float)deltaTime;
+            float distance = Agent.PositionWorld.DistanceTo(target.PositionWorld);
+            if (GD.Randf() < Math.Clamp(0.9f - 0.04f * distance, 0.2f, 0.9f))
+                target.Health?.Damage(new DamageData
+                {
+                    Amount = dec.Damage,
+                    Penetration = 30f,
+                    Type = dec.DamageType ?? Database<DamageTypeDec>.Get("Slashing"),
+                    ReportLabel = "shot by " + Agent.ShortNameOrLabel,
+                });
+            ToilMeleeAttack.FightBack(Agent, target);
+            return true;
+        }
+
+        private bool TakeRound(AmmoDec ammo)
+        {
+            var stack = Agent.Inventory?.Items.FirstOrDefault(i => ReferenceEquals(i.Dec, ammo) && i.StackCount > 0);
+            if (stack != null)
+            {
+                if (stack.StackCount > 1) stack.StackCount--;
+                else Agent.Inventory.TryDropItem(stack, 1, out _, false, false);
+                return true;
+            }
+            var held = Agent.Haul?.HauledItem;
+            if (held == null || !ReferenceEquals(held.Dec, ammo) || held.StackCount <= 0) return false;
+            if (held.StackCount > 1) held.StackCount--;
+            else { held.Destroy(); Agent.Haul.StopHauling(); }
+            return true;
         }
     }
 

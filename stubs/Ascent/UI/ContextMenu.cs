@@ -19,6 +19,7 @@ namespace Ascent.UI
             {
                 if (dec.TaskWorker == null) continue;
                 if (!dec.CanTargetSelf && ReferenceEquals(agent, target)) continue;
+                if (!dec.AllowDrafted && (agent.Combat?.IsDrafted ?? false)) continue;
                 var got = dec.TaskWorker.GetContextActionsFor(agent, target);
                 if (got != null) list.AddRange(got.Where(b => b != null));
             }

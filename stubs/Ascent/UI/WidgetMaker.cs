@@ -16,7 +16,6 @@ namespace Ascent.UI
         public Func<bool> ShouldDisable;
         public Action<bool> OnToggled;
         public Func<bool> Sync;
-        public WidgetMaker.Orientation Orientation;
     }
 
     public static partial class WidgetMaker
@@ -46,7 +45,7 @@ namespace Ascent.UI
             => Add(new Label { Text = text }, Name, Parent, new Widget { Kind = "subheader" });
 
         public static Control MakeSeparator(string Name, Node Parent, Orientation orientation = Orientation.Horizontal)
-            => Add(new Control(), Name, Parent, new Widget { Kind = "separator", Orientation = orientation });
+            => Add(new Control(), Name, Parent, new Widget { Kind = "separator" });
 
         public static Control MakeSpacer(string Name, Node Parent, Vector2 size)
             => Add(new Control(), Name, Parent, new Widget { Kind = "spacer" });
@@ -55,7 +54,7 @@ namespace Ascent.UI
             => Add(new PanelContainer(), Name, Parent, new Widget { Kind = "panel" });
 
         public static BoxContainer MakeBoxContainer(string Name, Node Parent, Orientation orientation)
-            => Add(new BoxContainer(), Name, Parent, new Widget { Kind = "box", Orientation = orientation });
+            => Add(new BoxContainer(), Name, Parent, new Widget { Kind = "box" });
 
         public static Button MakeButton(string Name, string ButtonLabel, Node Parent, Action onClick,
             Func<bool> shouldDisable = null, ButtonSize size = ButtonSize.Medium, string tooltip = null)
