@@ -28,23 +28,8 @@ namespace Example
                              ?? Path.Combine(AppContext.BaseDirectory, "map.txt");
             if (!File.Exists(mapFile)) { Console.WriteLine("no map file: " + mapFile); return 1; }
 
-            _logPos = File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0;
-            DevConsole.Enabled = dev;
-            _ = new GameUI();
-            MapText.Build(File.ReadAllText(mapFile));
-            ArchitectUtility.InitializeDecs();
-
-            if (loader)
-            {
-                RenriMex.NativeKit.Shared.DevSession = dev;
-                AshChains.ChainsMod.StartFromLoader(Loader.MakeSpec("renrimex.chains"));
-            }
-            else
-                new AshChains.Native.Bootstrap().PostLoad(m => Console.WriteLine("[load] " + m));
-            // The game's first frame: the world runs one step before the player can act.
-            World.Tick();
-            Frame();
-            PrintLog();
+            Start(dev, loader);
+            NewGame(File.ReadAllText(mapFile));
             Console.WriteLine($"map {Path.GetFileName(mapFile)} loaded{(dev ? ", dev console on" : "")}. Type commands (quit to end).");
 
             string line;
@@ -53,13 +38,47 @@ namespace Example
                 line = line.Trim();
                 if (line.Length == 0 || line.StartsWith("//")) continue;
                 if (line == "quit") break;
-                Console.WriteLine("> " + line);
-                try { Run(line); }
-                catch (Exception e) { Console.WriteLine("error: " + e.GetType().Name + ": " + e.Message); }
-                Frame();
-                PrintLog();
+                Step(line);
             }
             return 0;
+        }
+
+        /// <summary>The game's launch: the dev console, the UI, then the mod loaded as the game does.</summary>
+        public static void Start(bool dev, bool loader)
+        {
+            _logPos = File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0;
+            DevConsole.Enabled = dev;
+            _ = new GameUI();
+            // Mods load before the game starts, so their patches see the game's own start.
+            if (loader)
+            {
+                RenriMex.NativeKit.Shared.DevSession = dev;
+                AshChains.ChainsMod.StartFromLoader(Loader.MakeSpec("renrimex.chains"));
+            }
+            else
+                new AshChains.Native.Bootstrap().PostLoad(m => Console.WriteLine("[load] " + m));
+        }
+
+        /// <summary>A new game on the given map.</summary>
+        public static void NewGame(string mapText)
+        {
+            SelectionInfo.Close(); Selection.Clear(); DialogMaker.Open.Clear();
+            _names.Clear(); _counts.Clear();
+            MapText.Build(mapText);
+            // The game's first frame: the world runs one step before the player can act.
+            World.Tick();
+            Frame();
+            PrintLog();
+        }
+
+        /// <summary>One typed command: echoed, run, then a frame and the mod's new log lines.</summary>
+        public static void Step(string line)
+        {
+            Console.WriteLine("> " + line);
+            try { Run(line); }
+            catch (Exception e) { Console.WriteLine("error: " + e.GetType().Name + ": " + e.Message); }
+            Frame();
+            PrintLog();
         }
 
         /// <summary>What the engine does each frame: deferred calls, live widgets.</summary>

@@ -1,19 +1,9 @@
-// Placeholder types that make each stand-in namespace exist.
-namespace Ascent { internal static class NamespaceMarker0 { } }
-namespace Ascent.AI { internal static class NamespaceMarker1 { } }
-namespace Ascent.Actions { internal static class NamespaceMarker2 { } }
-namespace Ascent.CharacterGeneration { internal static class NamespaceMarker3 { } }
-namespace Ascent.Engine { internal static class NamespaceMarker4 { } }
-namespace Ascent.Entities { internal static class NamespaceMarker5 { } }
-namespace Ascent.Generation { internal static class NamespaceMarker6 { } }
-namespace Ascent.Generation.Components { internal static class NamespaceMarker7 { } }
-namespace Ascent.Items { internal static class NamespaceMarker8 { } }
-namespace Ascent.Managers { internal static class NamespaceMarker9 { } }
-namespace Ascent.Maps { internal static class NamespaceMarker10 { } }
-namespace Ascent.Maps.Generation { internal static class NamespaceMarker11 { } }
-namespace Ascent.Maps.Pathfinder { internal static class NamespaceMarker12 { } }
-namespace Ascent.Quests { internal static class NamespaceMarker13 { } }
-namespace Ascent.UI { internal static class NamespaceMarker14 { } }
-namespace Ascent.Worlds { internal static class NamespaceMarker15 { } }
-namespace Dec { internal static class NamespaceMarker16 { } }
-namespace Godot { internal static class NamespaceMarker17 { } }
+// Stand-in for the game: namespaces the mod imports that hold none of the types it uses.
+namespace Ascent.Actions { internal static class NamespaceMarker { } }
+namespace Ascent.CharacterGeneration { internal static class NamespaceMarker { } }
+namespace Ascent.Generation { internal static class NamespaceMarker { } }
+namespace Ascent.Generation.Components { internal static class NamespaceMarker { } }
+namespace Ascent.Items { internal static class NamespaceMarker { } }
+namespace Ascent.Managers { internal static class NamespaceMarker { } }
+namespace Ascent.Maps.Generation { internal static class NamespaceMarker { } }
+namespace Ascent.Quests { internal static class NamespaceMarker { } }

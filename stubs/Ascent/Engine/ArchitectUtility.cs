@@ -19,6 +19,7 @@ namespace Ascent.Engine
             _ = Ascent.Maps.Door.DefaultDec;
             Ascent.Entities.Decs.CreateAll();
             Ascent.UI.Alerts.EnsureGameDecs();
+            Ascent.AI.AiDecs.EnsureGameDecs();
         }
     }
 }
