@@ -128,8 +128,7 @@ namespace Example
                 case "menu":
                 {
                     if (p.Length < 3) { Console.WriteLine("usage: menu AGENT TARGET"); return; }
-                    var a = Find(p[1]) as Agent; var t = Find(p[2]);
-                    if (a == null || t == null) { if (t != null) Console.WriteLine(p[1] + " is no agent"); return; }
+                    if (!Pair(p[1], p[2], out var a, out var t)) return;
                     var items = ContextMenu.For(a, t);
                     if (items.Count == 0) Console.WriteLine("(no orders)");
                     foreach (var b in items) Console.WriteLine("  " + b.Label + (b.IsDisabled ? " (disabled)" : ""));
@@ -138,8 +137,7 @@ namespace Example
                 case "order":
                 {
                     if (p.Length < 4) { Console.WriteLine("usage: order AGENT TARGET LABEL"); return; }
-                    var a = Find(p[1]) as Agent; var t = Find(p[2]);
-                    if (a == null || t == null) { if (t != null) Console.WriteLine(p[1] + " is no agent"); return; }
+                    if (!Pair(p[1], p[2], out var a, out var t)) return;
                     var b = Match(ContextMenu.For(a, t), x => x.Label, Rest(3));
                     if (b == null) { Console.WriteLine("no order " + Rest(3)); return; }
                     if (b.IsDisabled) { Console.WriteLine("order disabled: " + b.Label); return; }
@@ -150,7 +148,8 @@ namespace Example
                 case "tabs":
                 {
                     var e = Find(Rest(1)); if (e == null) return;
-                    foreach (var b in EntityInfo.GetButtons(e)) Console.WriteLine("  " + b.Label);
+                    foreach (var b in EntityInfo.GetButtons(e))
+                        Console.WriteLine("  " + b.Label + (b.Icon == null ? "" : "  [icon " + Path.GetFileName(b.Icon.ResourcePath) + "]"));
                     break;
                 }
                 case "open":
@@ -298,6 +297,14 @@ namespace Example
             return _names[e] = key + "#" + _counts[key];
         }
 
+        /// <summary>An agent and a target by name; false (one line printed) when either is missing.</summary>
+        static bool Pair(string agent, string target, out Agent a, out Entity t)
+        {
+            var e = Find(agent); a = e as Agent; t = null;
+            if (e != null && a == null) Console.WriteLine(agent + " is no agent");
+            return a != null && (t = Find(target)) != null;
+        }
+
         static Entity Find(string name, bool quiet = false)
         {
             foreach (var x in Entities()) NameOf(x);
@@ -307,12 +314,14 @@ namespace Example
             return e;
         }
 
-        /// <summary>The exact label first, else the first one the text starts (case ignored).</summary>
+        /// <summary>The exact label first, else the first one the text starts (case and runs of spaces ignored).</summary>
         static T Match<T>(IList<T> items, Func<T, string> label, string text) where T : class
         {
             if (string.IsNullOrEmpty(text)) return null;
-            return items.FirstOrDefault(x => string.Equals(label(x), text, StringComparison.OrdinalIgnoreCase))
-                ?? items.FirstOrDefault(x => label(x)?.StartsWith(text, StringComparison.OrdinalIgnoreCase) == true);
+            static string N(string s) => s == null ? null : string.Join(" ", s.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            text = N(text);
+            return items.FirstOrDefault(x => string.Equals(N(label(x)), text, StringComparison.OrdinalIgnoreCase))
+                ?? items.FirstOrDefault(x => N(label(x))?.StartsWith(text, StringComparison.OrdinalIgnoreCase) == true);
         }
 
         static void Show()
@@ -333,6 +342,11 @@ namespace Example
                     Console.WriteLine($"  {NameOf(h),-10} {h.Faction?.DecName,-9} {at,-8} {state}, food {food}, task {task}");
                 }
                 else Console.WriteLine($"  {NameOf(e),-10} {at}");
+            }
+            for (int i = 0; i < GameRoot.MainNode.GetChildCount(); i++)
+            {
+                var layer = GameRoot.MainNode.GetChild(i);
+                if (layer.GetChildCount() > 0) Console.WriteLine($"  layer {layer.Name}: {layer.GetChildCount()} tiles");
             }
         }
     }

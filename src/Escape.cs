@@ -624,7 +624,6 @@ internal static class Escape
         }
 
         _jobs.Clear();
-        _staged = null;
         _warnedSealed = false;
     }
 

@@ -29,7 +29,11 @@ namespace Ascent.UI
     public static class DevConsole
     {
         public static bool Enabled { get; set; }
-        public static readonly List<ConsoleCommand> Commands = new();
+        public static readonly List<ConsoleCommand> Commands = new()
+        {
+            new("Game", "Build bed beside SELECTED", GameDevTools.BuildBedBeside),
+            new("Game", "Deconstruct SELECTED", GameDevTools.DeconstructSelected),
+        };
         public static void AddCommand(string section, string label, Action action) => Commands.Add(new(section, label, action));
     }
 

@@ -117,8 +117,8 @@ namespace Ascent.AI
         }
     }
 
-    /// <summary>Eats a food item (held or within reach): after EatMinutes the food need rises by
-    /// the item's nutrition times its count and the item is used up.</summary>
+    /// <summary>Eats a food item (held or within reach; seated on the chair, when given one): after
+    /// EatMinutes the food need rises by the item's nutrition times its count and the item is used up.</summary>
     public partial class ToilEat : Toil
     {
         public const float EatMinutes = 1f;
@@ -133,6 +133,9 @@ namespace Ascent.AI
             bool held = Agent.Haul?.HauledItem == edible;
             if (!held && !TaskUtility.IsNextTo(Agent.PositionWorld.ToMapSpace(), edible.PositionWorld.ToMapSpace()))
                 return Fail("the food is out of reach");
+            // With a chair: sit on it (meal in hand), facing its way.
+            if (chair != null && held && Agent.PositionWorld.ToMapSpace() != chair.PositionWorld.ToMapSpace())
+            { Agent.MoveTo(chair.PositionWorld); Agent.Rotate(chair.Rotation); }
             Progress += (float)deltaTime;
             if (Progress < EatMinutes) return false;
             float gain = TaskUtility.NutritionOf(edible) * edible.StackCount;

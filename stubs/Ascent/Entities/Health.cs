@@ -23,10 +23,10 @@ namespace Ascent.Entities
     /// <summary>Plain hit points: damage lowers them, at zero the entity is killed.</summary>
     public partial class HealthTracker
     {
-        protected readonly Entity owner;
+        protected readonly Entity Owner;
         protected float damageTaken;
 
-        public HealthTracker(Entity owner, float maxHealth) { this.owner = owner; MaxHealth = maxHealth; }
+        public HealthTracker(Entity owner, float maxHealth) { Owner = owner; MaxHealth = maxHealth; }
 
         public float MaxHealth { get; protected set; }
         public virtual float CurrentHealth => Math.Max(0f, MaxHealth - damageTaken);
@@ -59,8 +59,8 @@ namespace Ascent.Entities
         {
             if (IsDead) return;
             IsDead = true;
-            if (owner is Agent a) a.OnKilled();
-            else owner?.Destroy();
+            if (Owner is Agent a) a.OnKilled();
+            else Owner?.Destroy();
         }
     }
 
@@ -120,7 +120,7 @@ namespace Ascent.Entities
             get
             {
                 if (IsDead) return true;
-                return Pain >= 0.8f || BloodLoss >= 0.6f
+                return Pain >= 0.88f || BloodLoss >= 0.6f
                     || GetCapacity(Ascent.Entities.Decs.Get<CapacityDec>("Consciousness")) < 0.3f
                     || GetCapacity(Ascent.Entities.Decs.Get<CapacityDec>("Movement")) < 0.1f;
             }

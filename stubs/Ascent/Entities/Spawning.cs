@@ -37,6 +37,7 @@ namespace Ascent.Entities
         public Dictionary<string, float> Needs { get; set; }
         public Dictionary<string, float> SkillExp { get; set; }
         public List<string> Traits { get; set; }
+        public Dictionary<string, int> Priorities { get; set; }
         public string MentalState { get; set; }
         public bool Drafted { get; set; }
         public EntityState Primary { get; set; }
@@ -82,6 +83,7 @@ namespace Ascent.Entities
             s.Needs = Needs.Tracked.ToDictionary(n => n.DecName, n => Needs.GetNormalizedValue(n));
             s.SkillExp = Skills.Tracked.ToDictionary(k => k.DecName, k => Skills.GetExp(k));
             s.Traits = Traits.Traits.Select(t => t.DecName).ToList();
+            s.Priorities = Priorities.All.ToDictionary(kv => kv.Key.DecName, kv => kv.Value);
             s.MentalState = Mental.CurrentState?.DecName;
             s.Drafted = Combat.IsDrafted;
             s.Primary = Inventory.PrimaryWeapon?.Capture();
@@ -133,15 +135,16 @@ namespace Ascent.Entities
             return h;
         }
 
-        /// <summary>Places what a map text char stands for on a tile: 'C' colonist, 'H' hostile, 'B' bed,
+        /// <summary>Places what a map text char stands for on a tile: 'C' colonist, 'H' hostile, 'O' hostile officer, 'B' bed, 'P' prison cell,
         /// 'F' rations, 'W' hunting rifle, 'A' rifle ammo, 'T' table, 'h' chair. Unknown chars place nothing.</summary>
         public static Entity Place(char c, Map map, Vector3I tile)
         {
             Entity e = c switch
             {
                 'C' => MakePerson(FactionDecOf.Player),
-                'H' => MakePerson(FactionDecOf.Hostiles),
+                'H' or 'O' => MakePerson(FactionDecOf.Hostiles),
                 'B' => EntityDecOf.SingleBed.MakeEntity(),
+                'P' => Decs.Get<BedDec>("AshPrisonCell").MakeEntity(),
                 'F' => Stack(EntityDecOf.Ration, 10),
                 'W' => EntityDecOf.HuntingRifle.MakeEntity(),
                 'A' => Stack(EntityDecOf.RifleAmmo, 30),
@@ -151,7 +154,8 @@ namespace Ascent.Entities
             };
             if (e == null) return null;
             e.Spawn(map, tile.ToWorldSpace(), true);
-            if (c == 'H') GroupFor(map).AddAgent((Agent)e);
+            if (c is 'H' or 'O') GroupFor(map).AddAgent((Agent)e);
+            if (c == 'O') ((Human)e).Traits.AddTrait(Decs.Get<TraitDec>("RankAndFile_EnemyOfficer"));
             return e;
         }
 
@@ -196,6 +200,7 @@ namespace Ascent.Entities
                 foreach (var kv in s.Needs ?? new()) h.Needs.SetNormalizedValue(Dec.Database<NeedDec>.Get(kv.Key), kv.Value);
                 foreach (var kv in s.SkillExp ?? new()) h.Skills.GrantExp(Dec.Database<SkillDec>.Get(kv.Key), kv.Value);
                 foreach (var t in s.Traits ?? new()) h.Traits.AddTrait(Dec.Database<TraitDec>.Get(t));
+                foreach (var kv in s.Priorities ?? new()) h.Priorities.SetPriority(Dec.Database<Ascent.AI.WorkCategoryDec>.Get(kv.Key), kv.Value);
                 if (s.MentalState != null) h.Mental.StartMentalState(Dec.Database<MentalStateDec>.Get(s.MentalState));
                 h.Combat.IsDrafted = s.Drafted;
                 if (Restore(s.Primary, null) is Weapon p) h.Inventory.TryEquipWeapon(p, WeaponSlot.Primary, false);

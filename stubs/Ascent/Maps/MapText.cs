@@ -21,15 +21,35 @@ namespace Ascent.Maps
             var rows = Rows(text);
             var world = NewWorld(BuildTiles(rows));
             var map = world.HomeMap;
+            PlaceDoors(map);
             for (int z = 0; z < rows.Count; z++)
                 for (int x = 0; x < rows[z].Length; x++)
-                {
-                    var tile = new Vector3I(x, map.GetTerrainHeightAtPosition(x, z), z);
-                    if (rows[z][x] == '+') new Door(Door.DefaultDec).Spawn(map, tile.ToWorldSpace(), true);
-                    else if (!IsTileChar(rows[z][x])) Spawning.Place(rows[z][x], map, tile);
-                }
+                    if (!IsTileChar(rows[z][x])) Spawning.Place(rows[z][x], map, new Vector3I(x, map.GetTerrainHeightAtPosition(x, z), z));
+            FaceChairsToTables(map);
             map.RoomManager.UpdateDirtyPositions(true);
             return world;
+        }
+
+        /// <summary>A chair placed beside a table is turned to face it.</summary>
+        static void FaceChairsToTables(Map map)
+        {
+            var all = map.GetSpawnedEntities<StaticEntity>().ToList();
+            foreach (var chair in all.Where(s => s.StaticEntityDec?.IsSittable == true))
+            {
+                var table = all.FirstOrDefault(t => t.StaticEntityDec?.IsEatSurface == true && t.PositionWorld.DistanceTo(chair.PositionWorld) < 1.01f);
+                if (table == null) continue;
+                var d = table.PositionWorld - chair.PositionWorld;
+                chair.Rotate(new Vector3(0f, MathF.Atan2(d.X, d.Z), 0f));
+            }
+        }
+
+        /// <summary>A Door on each door tile (new game and load: doors are not saved).</summary>
+        internal static void PlaceDoors(Map map)
+        {
+            for (int z = 0; z < map.Depth; z++)
+                for (int x = 0; x < map.Width; x++)
+                    if (map.GetTileAt(x, z).Kind == TileKind.Door)
+                        new Door(Door.DefaultDec).Spawn(map, new Vector3I(x, map.GetTerrainHeightAtPosition(x, z), z).ToWorldSpace(), true);
         }
 
         internal static World NewWorld(Map map)

@@ -8,26 +8,12 @@ using System.Text.Json.Nodes;
 using Ascent.Entities;
 using Ascent.Maps;
 using Ascent.Worlds;
-using Godot;
-
-namespace Ascent.Entities
-{
-    /// <summary>An entity whose own state (beyond dec, position, rotation, stack, and an agent's name, gender,
-    /// faction, archetype and appearance, which the save writes itself) goes into the save. LoadState runs on the
-    /// new entity before it is spawned.</summary>
-    public partial interface ISaveState
-    {
-        JsonObject SaveState();
-        void LoadState(JsonObject state);
-    }
-}
 
 namespace Ascent.UI
 {
     /// <summary>Save and load of the whole world. Format (JSON): { version, seconds, timeScale, research {active,
-    /// progress, completed[]}, destinations[], relations[[a,b,value]], maps[{ home, active, rows[], entities[{ type,
-    /// dec, pos[3], rot[3], stack?, name?{first,nick,last}, gender?, faction?, archetype?, hair?, hairColor?[4],
-    /// skinColor?[4], state? }] }] }.</summary>
+    /// progress, completed[]}, destinations[], relations[[a,b,value]], maps[{ home, active, rows[], entities[
+    /// Entity.Capture() each, doors left out: they are rebuilt from the door tiles] }] }.</summary>
     public static partial class SaveMenu
     {
         public const int Version = 1;
@@ -54,7 +40,7 @@ namespace Ascent.UI
                     ["home"] = m == w.HomeMap,
                     ["active"] = m == w.ActiveMap,
                     ["rows"] = new JsonArray(m.TileRows().Select(r => (JsonNode)r).ToArray()),
-                    ["entities"] = new JsonArray(m.Entities.Where(e => !e.IsDestroyed).Select(e => (JsonNode)SaveEntity(e)).ToArray()),
+                    ["entities"] = new JsonArray(m.Entities.Where(e => !e.IsDestroyed && e is not Door).Select(e => JsonSerializer.SerializeToNode(e.Capture())).ToArray()),
                 }).ToArray()),
             };
             var full = Path.GetFullPath(path);
@@ -80,7 +66,8 @@ namespace Ascent.UI
                 if (world == null) world = MapText.NewWorld(map); else world.Maps.Add(map);
                 if ((bool?)mapNode["home"] == true) world.HomeMap = map;
                 if ((bool?)mapNode["active"] == true) world.ActiveMap = map;
-                foreach (var e in mapNode["entities"]!.AsArray()) LoadEntity(e!.AsObject(), map);
+                MapText.PlaceDoors(map);
+                foreach (var e in mapNode["entities"]!.AsArray()) Spawning.Restore(e.Deserialize<EntityState>(), map);
                 map.RoomManager.UpdateDirtyPositions(true);
             }
             if (world == null) throw new InvalidDataException("save has no map");
@@ -103,63 +90,5 @@ namespace Ascent.UI
             }
             ModHooks.RaiseLoaded(full);
         }
-
-        static JsonObject SaveEntity(Entity e)
-        {
-            var o = new JsonObject
-            {
-                ["type"] = e.GetType().Name,
-                ["dec"] = e.Dec?.DecName,
-                ["pos"] = Vec(e.PositionWorld),
-                ["rot"] = Vec(e.Rotation),
-            };
-            if (e is Item item) o["stack"] = item.StackCount;
-            if (e is Agent a)
-            {
-                if (a.Name != null) o["name"] = new JsonObject { ["first"] = a.Name.First, ["nick"] = a.Name.Nick, ["last"] = a.Name.Last };
-                o["gender"] = a.Gender.ToString();
-                o["faction"] = a.Faction?.DecName;
-            }
-            if (e is Human h)
-            {
-                o["archetype"] = h.Archetype?.DecName;
-                if (h.Appearance != null)
-                {
-                    o["hair"] = h.Appearance.HairStyle?.DecName;
-                    o["hairColor"] = Col(h.Appearance.HairColor);
-                    o["skinColor"] = Col(h.Appearance.SkinColor);
-                }
-            }
-            if (e is ISaveState s) o["state"] = s.SaveState();
-            return o;
-        }
-
-        static void LoadEntity(JsonObject o, Map map)
-        {
-            var dec = Dec.Database<EntityDec>.Get((string)o["dec"]);
-            if (dec == null) return; // content gone: the entity is dropped
-            string type = (string)o["type"];
-            Entity e = type == nameof(Human) ? new Human(dec) : dec.MakeEntity();
-            if (e is Item item && o["stack"] != null) item.StackCount = (int)o["stack"]!;
-            if (e is Agent a)
-            {
-                if (o["name"] is JsonObject n) a.Name = new AgentName { First = (string)n["first"], Nick = (string)n["nick"], Last = (string)n["last"] };
-                if (Enum.TryParse<Gender>((string)o["gender"], out var g)) a.Gender = g;
-                a.Faction = Dec.Database<FactionDec>.Get((string)o["faction"]);
-            }
-            if (e is Human h)
-            {
-                h.Archetype = Dec.Database<ArchetypeDec>.Get((string)o["archetype"]);
-                if (o["hairColor"] != null)
-                    h.Appearance = new Appearance { HairStyle = Dec.Database<HairStyleDec>.Get((string)o["hair"]), HairColor = ToCol(o["hairColor"]), SkinColor = ToCol(o["skinColor"]) };
-            }
-            if (e is ISaveState s && o["state"] is JsonObject st) s.LoadState(st);
-            e.Spawn(map, ToVec(o["pos"]), ToVec(o["rot"]), false);
-        }
-
-        static JsonArray Vec(Vector3 v) => new(v.X, v.Y, v.Z);
-        static Vector3 ToVec(JsonNode n) => n == null ? Vector3.Zero : new Vector3((float)n[0]!, (float)n[1]!, (float)n[2]!);
-        static JsonArray Col(Color c) => new(c.R, c.G, c.B, c.A);
-        static Color ToCol(JsonNode n) => n == null ? Colors.White : new Color((float)n[0]!, (float)n[1]!, (float)n[2]!, (float)n[3]!);
     }
 }

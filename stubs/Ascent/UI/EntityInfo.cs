@@ -27,7 +27,7 @@ namespace Ascent.UI
         internal void Build() => GenerateContent();
 
         /// <summary>The game's own tabs, in order.</summary>
-        static readonly System.Func<EntityInfo>[] GameTabs = { () => new OverviewInfo(), () => new HealthInfo() };
+        static readonly System.Func<EntityInfo>[] GameTabs = { () => new OverviewInfo(), () => new HealthInfo(), () => new JobsInfo() };
 
         /// <summary>The tab buttons for an entity: every game tab that accepts it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -72,6 +72,22 @@ namespace Ascent.UI
             var a = (Agent)Entity;
             WidgetMaker.MakeText("Header", "Health", Content);
             WidgetMaker.MakeText("State", () => a.Health.IsDead ? "Dead" : a.Health.IsDowned ? "Downed" : "Up", Content);
+            if (a.Health is ComplexHealthTracker h)
+                WidgetMaker.MakeText("Injuries", () => $"Pain {h.Pain:P0}, blood loss {h.BloodLoss:P0}"
+                    + string.Concat(h.Injuries.Select(i => $"; {i.Label} {i.Severity:0.#}{(i.Bleeding ? " bleeding" : "")}")), Content);
+        }
+    }
+
+    /// <summary>Game tab: a colonist's work priorities (0 off, 1 highest .. 4 lowest).</summary>
+    public partial class JobsInfo : EntityInfo
+    {
+        protected override string ButtonLabelText => "Jobs";
+        protected override bool IsCompatible(Entity thing) => thing is Human h && h.Faction == Ascent.Worlds.FactionDecOf.Player;
+        protected override void GenerateContent()
+        {
+            var p = ((Human)Entity).Priorities;
+            foreach (var c in p.All.Keys.ToList())
+                WidgetMaker.MakeText(c.DecName, () => $"{c.Label ?? c.DecName}: {p.GetPriorityFor(c)}", Content);
         }
     }
 
