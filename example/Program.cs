@@ -189,6 +189,7 @@ namespace Example
                     var a = Match(Alerts.Active(), x => x.Label, Rest(1));
                     if (a == null) { Console.WriteLine("no alert " + Rest(1)); return; }
                     Alerts.Click(a);
+                    foreach (var x in Entities()) NameOf(x);
                     Console.WriteLine("clicked alert " + a.Label + "; selected: " + string.Join(", ", Selection.Entities.Select(NameOf)));
                     break;
                 }

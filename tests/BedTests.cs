@@ -79,5 +79,50 @@ namespace ChainsOfAsh.Tests
             Assert.Contains("Sleep in", Play.Do("menu Tomas Bed#3"));
             Assert.Contains("Need beds", Play.Do("alerts"));
         }
+
+        [Fact]
+        public void EachPrisonAlertShowsExactlyWhileItsConditionHolds()
+        {
+            Play.NewGame(Map);
+            GD.Seed(1);
+            // The cell types room B, so its plain bed is stranded; clicking the alert shows it.
+            Assert.Contains("Colonist beds in a prisoner room", Play.Do("alerts"));
+            Play.Do("alert Colonist beds");
+            Assert.Equal(At(12, 2), Ascent.UI.Selection.Entities.Single());
+            Assert.Equal(At(12, 2).PositionWorld, CameraManager.Position);
+            Assert.DoesNotContain("Colonist beds", Play.Do("open Bed#4 Bed", "click Prisoner", "alerts"));
+
+            var held = Play.Do("dev Down nearest hostile", "dev Capture nearest downed", "dev Heal SELECTED", "tick", "alerts");
+            Assert.Contains("(no alerts)", held);
+            Assert.Contains("Prisoner bleeding out", Play.Do("dev Make SELECTED", "tick", "alerts"));
+            Assert.Contains("selected: Ines", Play.Do("alert Prisoner bleeding"));
+            Assert.Equal(Pawn("Ines").PositionWorld, CameraManager.Position);
+            Assert.DoesNotContain("Prisoner bleeding", Play.Do("dev Heal SELECTED", "tick", "alerts"));
+
+            Assert.Contains("Need Warden", Play.Do("priority Mara Warden 0", "priority Tomas Warden 0", "alerts"));
+            Assert.DoesNotContain("Need Warden", Play.Do("priority Mara Warden 1", "alerts"));
+
+            Assert.Contains("Prisoner starving", Play.Do("dev SELECTED captive to brink", "tick", "alerts"));
+            Pawn("Ines").Needs.SetNormalizedValue(NeedDecOf.Food, 1f);
+            Assert.DoesNotContain("Prisoner starving", Play.Do("tick 120", "alerts"));
+
+            Assert.Contains("No prisoner bed", Play.Do("select Bed#3", "dev Deconstruct", "select Bed#4", "dev Deconstruct", "alerts"));
+            Assert.DoesNotContain("No prisoner bed", Play.Do("open Bed#1 Bed", "click Prisoner", "alerts"));
+        }
+
+        [Fact]
+        public void OverlayCoversATypedRoomAndGoesWithTheRole()
+        {
+            Play.NewGame(Map.Replace("#P..B#", "#B...#"));
+            Play.Do("open Bed#1 Bed", "click Prisoner", "tick 15");
+            var overlay = Enumerable.Range(0, GameRoot.MainNode.GetChildCount()).Select(GameRoot.MainNode.GetChild)
+                .Single(n => n.Name == "AshChainsPrisonOverlay");
+            Assert.Equal(12, overlay.GetChildCount());
+            Assert.Equal(new Color(0.95f, 0.45f, 0.08f, 0.16f), ((Sprite3D)overlay.GetChild(0)).Modulate);
+            Assert.Contains("layer AshChainsPrisonOverlay: 12 tiles", Play.Do("show"));
+            Play.Do("click Colonist", "tick 15");
+            Assert.Equal(0, overlay.GetChildCount());
+            Assert.DoesNotContain("layer Ash", Play.Do("show"));
+        }
     }
 }

@@ -38,7 +38,7 @@ namespace Ascent.Entities
             Needs = new NeedsTracker();
             Skills = new SkillTracker();
             Mental = new MentalStateTracker(this);
-            Combat = new CombatTracker();
+            Combat = new CombatTracker(this);
             Haul = new HaulTracker(this);
             Inventory = new Inventory(this);
             PathFinder = new Ascent.Maps.Pathfinder.AgentPathFinder(this);
@@ -223,10 +223,14 @@ namespace Ascent.Entities
         }
     }
 
-    /// <summary>Drafted (under direct player control) and the current attack target.</summary>
+    /// <summary>Drafted (under direct player control) and the current attack target. Drafting or
+    /// undrafting drops what the agent was doing, as in the game.</summary>
     public partial class CombatTracker
     {
-        public bool IsDrafted { get; set; }
+        private readonly Agent owner;
+        private bool drafted;
+        public CombatTracker(Agent owner = null) { this.owner = owner; }
+        public bool IsDrafted { get => drafted; set { if (drafted == value) return; drafted = value; owner?.ClearAllTasks(); } }
         public Entity AttackTarget { get; set; }
     }
 }
