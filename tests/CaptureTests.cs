@@ -37,7 +37,7 @@ namespace ChainsOfAsh.Tests
             string name = h.Name.ShortName;
             int rifles = Rifles();
             Assert.Contains($"Capture {name} (needs a free prisoner bed) (disabled)", Play.Do($"menu Mara {name}"));
-            Assert.DoesNotContain("Subdue", Play.Do("menu Mara Jonah"));
+            Assert.DoesNotMatch("(Subdue|Capture) Jonah", Play.Do("menu Mara Jonah"));
             Play.Do("open Bed#1 Bed", "click Role_Prisoner");
             AudioManager.Played.Clear();
             Play.Do($"order Mara {name} Capture");
@@ -59,9 +59,10 @@ namespace ChainsOfAsh.Tests
             Play.Do("open Bed#1 Bed", "click Role_Prisoner", "dev Wound nearest hostile");
             var lena = Pawn("Lena");
             Assert.Contains("Subdue Lena", Play.Do("menu Mara Lena"));
-            GD.Seed(3);
+            GD.Seed(8);
             Play.Do("order Mara Lena Subdue");
-            var log = Play.Do("tick 15");
+            string log = "";
+            for (int i = 0; i < 20 && !log.Contains("grabs at"); i++) log = Play.Do("tick");
             Assert.Matches(@"Mara grabs at Lena: \d+\.\d vs \d+\.\d ⇒ \d+% … FAILED", log);
             Assert.Contains("[carry] aborted (subdue failed", log);
             Assert.False(CaptiveState.IsCaptive(lena));

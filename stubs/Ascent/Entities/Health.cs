@@ -120,6 +120,8 @@ namespace Ascent.Entities
             get
             {
                 if (IsDead) return true;
+                // A pawn who surrenders gives up and goes down.
+                if (Owner is Agent a && a.Mental?.CurrentState == MentalStateDecOf.Surrendered) return true;
                 return Pain >= 0.88f || BloodLoss >= 0.6f
                     || GetCapacity(Ascent.Entities.Decs.Get<CapacityDec>("Consciousness")) < 0.3f
                     || GetCapacity(Ascent.Entities.Decs.Get<CapacityDec>("Movement")) < 0.1f;
