@@ -63,6 +63,7 @@ namespace Example
         public static void NewGame(string mapText)
         {
             SelectionInfo.Close(); Selection.Clear(); DialogMaker.Open.Clear();
+            while (GameUI.Instance.GetChildCount() > 0) GameUI.Instance.GetChild(0).QueueFree();
             _names.Clear(); _counts.Clear();
             MapText.Build(mapText);
             // The game's first frame: the world runs one step before the player can act.

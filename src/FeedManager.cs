@@ -1027,11 +1027,12 @@ internal static class FeedManager
     /// <summary>Wipe between sessions.</summary>
     public static void Clear()
     {
-        // Forgets open runs, held meals and request counts; reservations already made in the game
+        // Forgets open runs, held meals, request counts and the census time; reservations already made in the game
         // are not touched here.
         _jobs.Clear();
         _mealsHeldForCaptives.Clear();
         _asks.Clear();
+        _censusAt = -1;
     }
     /// <summary>Game time of the last census, and how many times each warden
     /// asked for feed work since then.</summary>

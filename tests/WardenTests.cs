@@ -22,6 +22,7 @@ namespace ChainsOfAsh.Tests
         static Human Captive(bool awake)
         {
             Play.NewGame(Map);
+            GD.Seed(1);
             Play.Do("dev Down nearest hostile", "dev Capture nearest downed", "select Mara");
             if (awake) Play.Do("dev Heal SELECTED", "dev Wake SELECTED", "tick 5");
             return Pawn("Mara");
