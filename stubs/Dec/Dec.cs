@@ -58,8 +58,6 @@ namespace Dec
 
         internal static Dec[] ListOf(Type type) => ByType.TryGetValue(type, out var l) ? l.ToArray() : Array.Empty<Dec>();
 
-        /// <summary>Forgets every dec (a fresh start for tests).</summary>
-        public static void Clear() { ByName.Clear(); ByType.Clear(); Version++; }
     }
 
     public static partial class Database<T> where T : Dec
@@ -78,6 +76,6 @@ namespace Dec
         }
         /// <summary>Null when no dec of type T has that name.</summary>
         public static T Get(string decName) => Database.Get(typeof(T), decName) as T;
-        public static void Register(T dec) => Database.Register(dec);
+
     }
 }

@@ -14,20 +14,14 @@ namespace Godot
 
     public partial class Control : CanvasItem
     {
-        public enum MouseFilterEnum { Stop, Pass, Ignore }
+        public enum MouseFilterEnum { Stop }
+
         public Vector2 Position { get; set; }
         public string TooltipText { get; set; } = "";
         public MouseFilterEnum MouseFilter { get; set; } = MouseFilterEnum.Stop;
         public string ThemeTypeVariation { get; set; } = "";
-        /// <summary>Raised for input events aimed at this control (see SendGuiInput).</summary>
+        /// <summary>Raised for input events aimed at this control.</summary>
         public event Action<InputEvent> GuiInput;
-        /// <summary>Delivers an input event to this control, as the engine would for a pointer over it.</summary>
-        public bool SendGuiInput(InputEvent e)
-        {
-            if (MouseFilter == MouseFilterEnum.Ignore || !IsVisibleInTree()) return false;
-            GuiInput?.Invoke(e);
-            return true;
-        }
 
         public readonly Dictionary<string, int> ThemeConstantOverrides = new();
         public void AddThemeConstantOverride(string name, int constant) => ThemeConstantOverrides[name] = constant;
@@ -35,11 +29,11 @@ namespace Godot
 
     public partial class Container : Control { }
     public partial class PanelContainer : Container { }
-    public partial class BoxContainer : Container { public bool Vertical { get; set; } }
+    public partial class BoxContainer : Container { }
 
     public partial class TextServer
     {
-        public enum OverrunBehavior { NoTrimming, TrimChar, TrimWord, TrimEllipsis, TrimWordEllipsis }
+        public enum OverrunBehavior { NoTrimming, TrimEllipsis }
     }
 
     public partial class Label : Control
@@ -101,7 +95,8 @@ namespace Godot
         public override string ToString() => $"{Name}:<Button> \"{Text}\"";
     }
 
-    public enum MouseButton { None, Left, Right, Middle }
+    public enum MouseButton { None, Left }
+
 
     public partial class InputEvent : Resource { }
     public partial class InputEventMouseButton : InputEvent

@@ -3,17 +3,13 @@ using System;
 
 namespace Godot
 {
-    public enum EulerOrder { Xyz, Xzy, Yxz, Yzx, Zxy, Zyx }
+    public enum EulerOrder { Xyz, Xzy, Yxz, Yzx, Zxy }
 
     public partial struct Vector2 : IEquatable<Vector2>
     {
         public float X, Y;
         public Vector2(float x, float y) { X = x; Y = y; }
-        public static readonly Vector2 Zero = new(0, 0);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
-        public static bool operator ==(Vector2 a, Vector2 b) => a.Equals(b);
-        public static bool operator !=(Vector2 a, Vector2 b) => !a.Equals(b);
         public bool Equals(Vector2 o) => X == o.X && Y == o.Y;
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y);
@@ -24,9 +20,6 @@ namespace Godot
     {
         public int X, Y;
         public Vector2I(int x, int y) { X = x; Y = y; }
-        public static readonly Vector2I Zero = new(0, 0);
-        public static bool operator ==(Vector2I a, Vector2I b) => a.Equals(b);
-        public static bool operator !=(Vector2I a, Vector2I b) => !a.Equals(b);
         public bool Equals(Vector2I o) => X == o.X && Y == o.Y;
         public override bool Equals(object o) => o is Vector2I v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y);
@@ -35,7 +28,7 @@ namespace Godot
 
     public partial struct Vector3 : IEquatable<Vector3>
     {
-        public enum Axis { X, Y, Z }
+        public enum Axis { Y, Z }
         public float X, Y, Z;
         public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
         public static readonly Vector3 Zero = new(0, 0, 0);
@@ -74,8 +67,7 @@ namespace Godot
         public static readonly Vector3I Zero = new(0, 0, 0);
 
         public static Vector3I operator +(Vector3I a, Vector3I b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3I operator -(Vector3I a, Vector3I b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3I operator *(Vector3I a, int s) => new(a.X * s, a.Y * s, a.Z * s);
+
         public static bool operator ==(Vector3I a, Vector3I b) => a.Equals(b);
         public static bool operator !=(Vector3I a, Vector3I b) => !a.Equals(b);
         public bool Equals(Vector3I o) => X == o.X && Y == o.Y && Z == o.Z;
@@ -92,8 +84,7 @@ namespace Godot
         /// <summary>Hex "rrggbb" or "rrggbbaa" (no '#').</summary>
         public string ToHtml(bool includeAlpha = true) =>
             $"{To8(R):x2}{To8(G):x2}{To8(B):x2}" + (includeAlpha ? $"{To8(A):x2}" : "");
-        public static bool operator ==(Color a, Color b) => a.Equals(b);
-        public static bool operator !=(Color a, Color b) => !a.Equals(b);
+
         public bool Equals(Color o) => R == o.R && G == o.G && B == o.B && A == o.A;
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(R, G, B, A);
@@ -134,8 +125,7 @@ namespace Godot
             var t = u.Cross(v) * 2f;
             return v + t * q.W + u.Cross(t);
         }
-        public static bool operator ==(Quaternion a, Quaternion b) => a.Equals(b);
-        public static bool operator !=(Quaternion a, Quaternion b) => !a.Equals(b);
+
         public bool Equals(Quaternion o) => X == o.X && Y == o.Y && Z == o.Z && W == o.W;
         public override bool Equals(object o) => o is Quaternion q && Equals(q);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, W);
@@ -236,8 +226,7 @@ namespace Godot
         public Transform3D AffineInverse() { var inv = Basis.Inverse(); return new(inv, -(inv * Origin)); }
         public static Transform3D operator *(Transform3D a, Transform3D b) => new(a.Basis * b.Basis, a * b.Origin);
         public static Vector3 operator *(Transform3D t, Vector3 v) => t.Basis * v + t.Origin;
-        public static bool operator ==(Transform3D a, Transform3D b) => a.Equals(b);
-        public static bool operator !=(Transform3D a, Transform3D b) => !a.Equals(b);
+
         public bool Equals(Transform3D o) => Basis == o.Basis && Origin == o.Origin;
         public override bool Equals(object o) => o is Transform3D t && Equals(t);
         public override int GetHashCode() => HashCode.Combine(Basis, Origin);
@@ -252,7 +241,7 @@ namespace Godot
         public static float Sin(float s) => MathF.Sin(s);
         public static int RoundToInt(float s) => (int)MathF.Round(s, MidpointRounding.AwayFromZero);
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
-        public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
+
     }
 
     /// <summary>Global helpers: randomness from System.Random.</summary>

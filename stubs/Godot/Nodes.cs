@@ -21,7 +21,7 @@ namespace Godot
         readonly Action _action;
         Callable(Action action) { _action = action; }
         public static Callable From(Action action) => new(action);
-        public void Call() => _action?.Invoke();
+
         public void CallDeferred() { if (_action != null) lock (Deferred) Deferred.Enqueue(_action); }
         /// <summary>Runs every queued deferred call, including ones queued while running (end of a frame).</summary>
         public static int FlushDeferred()
@@ -84,7 +84,7 @@ namespace Godot
         public Vector3 Position { get; set; }
         public Vector3 Rotation { get; set; }
         public Vector3 Scale { get; set; } = Vector3.One;
-        public bool Visible { get; set; } = true;
+
 
         public Basis Basis
         {
@@ -103,13 +103,13 @@ namespace Godot
         }
     }
 
-    /// <summary>Bones with names, parents, rest transforms and poses (position, rotation).</summary>
+    /// <summary>Bones with names, parents, rest transforms and poses (rotation).</summary>
     public partial class Skeleton3D : Node3D
     {
         sealed class Bone
         {
             public string Name; public int Parent = -1; public Transform3D Rest = Transform3D.Identity;
-            public Vector3 PosePosition; public Quaternion PoseRotation = Quaternion.Identity;
+            public Quaternion PoseRotation = Quaternion.Identity;
         }
         readonly List<Bone> _bones = new();
 
@@ -129,21 +129,20 @@ namespace Godot
         /// <summary>Sets the rest; the pose is not changed (ResetBonePose copies the rest to the pose).</summary>
         public void SetBoneRest(int bone, Transform3D rest) => _bones[bone].Rest = rest;
 
-        public Vector3 GetBonePosePosition(int bone) => _bones[bone].PosePosition;
         public Quaternion GetBonePoseRotation(int bone) => _bones[bone].PoseRotation;
-        public void SetBonePosePosition(int bone, Vector3 position) => _bones[bone].PosePosition = position;
         public void SetBonePoseRotation(int bone, Quaternion rotation) => _bones[bone].PoseRotation = rotation;
         public void ResetBonePose(int bone)
         {
             var b = _bones[bone];
-            b.PosePosition = b.Rest.Origin; b.PoseRotation = b.Rest.Basis.GetRotationQuaternion();
+            b.PoseRotation = b.Rest.Basis.GetRotationQuaternion();
         }
         public void ResetBonePoses() { for (int i = 0; i < _bones.Count; i++) ResetBonePose(i); }
     }
 
     public partial class GeometryInstance3D : Node3D
     {
-        public enum ShadowCastingSetting { Off, On, DoubleSided, ShadowsOnly }
+        public enum ShadowCastingSetting { Off, On }
+
         public ShadowCastingSetting CastShadow { get; set; } = ShadowCastingSetting.On;
     }
 

@@ -13,16 +13,14 @@ namespace Godot
     /// <summary>An image held as a grid of colours. Loading a PNG reads only its size: the pixels stay blank.</summary>
     public partial class Image : Resource
     {
-        public enum Format { L8, Rgb8, Rgba8 }
+        public enum Format { Rgba8 }
         Color[] _pixels = Array.Empty<Color>();
-        public int Width { get; private set; }
-        public int Height { get; private set; }
-        public Format ImageFormat { get; private set; }
 
         public static Image CreateEmpty(int width, int height, bool useMipmaps, Format format)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("image size must be positive");
-            return new Image { Width = width, Height = height, ImageFormat = format, _pixels = new Color[width * height] };
+            return new Image { _pixels = new Color[width * height] };
+
         }
 
         /// <summary>Reads the size from a PNG header; null when the file is missing or not a PNG.</summary>
@@ -44,29 +42,23 @@ namespace Godot
         }
 
         public void Fill(Color color) => Array.Fill(_pixels, color);
-        public Color GetPixel(int x, int y) => _pixels[y * Width + x];
     }
 
-    public partial class Texture2D : Resource
-    {
-        public int Width { get; protected set; }
-        public int Height { get; protected set; }
-    }
+    public partial class Texture2D : Resource { }
 
     public partial class ImageTexture : Texture2D
     {
-        public Image Image { get; private set; }
         public static ImageTexture CreateFromImage(Image image) =>
-            image == null ? null : new ImageTexture { Image = image, Width = image.Width, Height = image.Height, ResourcePath = image.ResourcePath };
+            image == null ? null : new ImageTexture { ResourcePath = image.ResourcePath };
     }
 
     /// <summary>Resources by path. A texture path gives a blank placeholder texture (the game's files are not here).</summary>
     public static partial class ResourceLoader
     {
-        public enum CacheMode { Ignore, Reuse, Replace, IgnoreDeep, ReplaceDeep }
+        public enum CacheMode { Ignore, Reuse, IgnoreDeep }
         static readonly Dictionary<string, Resource> Cache = new();
 
-        public static T Load<T>(string path, string typeHint = null, CacheMode cacheMode = CacheMode.Reuse) where T : class
+        public static T Load<T>(string path, CacheMode cacheMode = CacheMode.Reuse) where T : class
         {
             if (cacheMode == CacheMode.Reuse && Cache.TryGetValue(path, out var hit)) return hit as T;
             Resource made = typeof(Texture2D).IsAssignableFrom(typeof(T)) || typeof(T) == typeof(Resource)
@@ -86,6 +78,7 @@ namespace Godot
 
     public partial class BaseMaterial3D : Resource
     {
-        public enum TextureFilterEnum { Nearest, Linear, NearestWithMipmaps, LinearWithMipmaps, NearestWithMipmapsAnisotropic, LinearWithMipmapsAnisotropic }
+        public enum TextureFilterEnum { Nearest, LinearWithMipmaps }
+
     }
 }

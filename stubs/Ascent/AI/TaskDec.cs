@@ -225,7 +225,8 @@ namespace Ascent.AI
     /// <summary>An agent's work priorities: 0 = off, 1 = highest .. 4 = lowest enabled.</summary>
     public partial class WorkPriorities
     {
-        public const int Off = 0, Highest = 1, Default = 3, Lowest = 4;
+        public const int Off = 0, Default = 3, Lowest = 4;
+
         private readonly Dictionary<WorkCategoryDec, int> priorities = new Dictionary<WorkCategoryDec, int>();
 
         public int GetPriorityFor(WorkCategoryDec category) =>

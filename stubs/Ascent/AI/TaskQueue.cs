@@ -19,8 +19,7 @@ namespace Ascent.AI
 
         /// <summary>The task being carried out, or null when idle.</summary>
         public Task Active { get; private set; }
-        public IReadOnlyList<Task> Queued => queue;
-        public int Count => queue.Count;
+
 
         /// <summary>Work time per tick handed to toils, in game minutes.</summary>
         public static double TickDelta => World.SecondsPerTick / 60.0;

@@ -82,8 +82,7 @@ namespace Ascent.AI
         }
 
         public override object Target => edible;
-        /// <summary>The agent has the meal and is at the eating step.</summary>
-        public bool IsEating => edibleEating && !IsEnded;
+
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override IEnumerable<Toil> GetToils() => EatToils();

@@ -12,7 +12,7 @@ namespace Ascent.Maps
 
         public static void ReserveFor(Entity target, Agent agent) { if (target != null && agent != null) _by[target] = agent; }
         public static Agent ReservedBy(Entity target) => target != null && _by.TryGetValue(target, out var a) ? a : null;
-        public static bool IsReserved(Entity target) => ReservedBy(target) != null;
+
 
         /// <summary>Reserved by a live agent other than agent.</summary>
         public static bool IsReservedBySomeoneElse(Entity target, Agent agent)

@@ -83,7 +83,7 @@ namespace Ascent.Entities
     {
         public static WeaponDec HuntingRifle => Decs.Get<WeaponDec>("HuntingRifle");
         public static AmmoDec RifleAmmo => Decs.Get<AmmoDec>("RifleAmmo");
-        public static ItemDec Medicine => Decs.Get<ItemDec>("Medicine");
+
         public static ItemDec Ration => Decs.Get<ItemDec>("Ration");
         public static BedDec SingleBed => Decs.Get<BedDec>("SingleBed");
         public static StaticEntityDec Table => Decs.Get<StaticEntityDec>("Table");

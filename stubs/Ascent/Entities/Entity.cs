@@ -114,10 +114,8 @@ namespace Ascent.Entities
     }
 
     /// <summary>Lets an entity see: a vision caster in its map's fog of war.</summary>
-    public partial class SightComponent : EntityComponent
-    {
-        public float Range = 12f;
-    }
+    public partial class SightComponent : EntityComponent { }
+
 
     /// <summary>Stat values of an entity: its dec's values, else the stat's default.</summary>
     public partial class StatTracker

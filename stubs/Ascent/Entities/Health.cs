@@ -33,8 +33,7 @@ namespace Ascent.Entities
         public float HealthRatio => MaxHealth <= 0f ? 0f : CurrentHealth / MaxHealth;
         public bool IsDead { get; private set; }
         public virtual bool IsDowned => IsDead;
-        /// <summary>Has injuries a doctor should tend (bleeding ones).</summary>
-        public virtual bool NeedsTending => false;
+
         /// <summary>Bandages every injury that needs it.</summary>
         public virtual void TendAll() { }
 
@@ -151,7 +150,7 @@ namespace Ascent.Entities
             }
         }
 
-        public override bool NeedsTending => !IsDead && Injuries.Any(i => i.Bleeding);
+
         /// <summary>Bandages every bleeding injury (stops its bleeding).</summary>
         public override void TendAll() { foreach (var i in Injuries) if (i.Bleeding) { i.Bleeding = false; i.Tended = true; } }
 

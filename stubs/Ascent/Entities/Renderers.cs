@@ -42,7 +42,6 @@ namespace Ascent.Entities
         public void OnUpdate(double delta)
         {
             if (Owner == null || !GodotObject.IsInstanceValid(RenderNode)) return;
-            RenderNode.Visible = Owner.IsSpawned;
             RenderNode.GlobalTransform = new Transform3D(Basis.FromEuler(Owner.Rotation, EulerOrder.Yxz), Owner.PositionWorld);
             Skeleton.ResetBonePoses();
             if (Owner.Health?.IsDowned ?? false)

@@ -11,7 +11,7 @@ namespace Ascent.Entities
     public partial class Item : Entity
     {
         public int StackCount { get; set; } = 1;
-        public ItemDec ItemDec => Dec as ItemDec;
+
 
         public Item(ItemDec dec) : base(dec)
         {
@@ -76,8 +76,6 @@ namespace Ascent.Entities
             else if (!Items.Contains(item)) Items.Add(item);
         }
 
-        /// <summary>Takes up a weapon as the primary one, dropping any primary weapon held.</summary>
-        public bool Equip(Weapon weapon) => TryEquipWeapon(weapon, WeaponSlot.Primary, true);
 
         /// <summary>Puts a weapon in a slot. With dropPrevious a weapon already there is dropped on
         /// the ground first; without it an occupied slot fails.</summary>
@@ -151,13 +149,6 @@ namespace Ascent.Entities
             return true;
         }
 
-        /// <summary>The hauled item is used up (eaten, applied): it is destroyed and the hands are empty.</summary>
-        public void Consume()
-        {
-            var item = hauledItem;
-            hauledItem = null;
-            item?.Destroy();
-        }
 
         /// <summary>Sets the hauled item down on the owner's tile.</summary>
         public void StopHauling()

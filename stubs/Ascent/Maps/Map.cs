@@ -124,15 +124,11 @@ namespace Ascent.Maps
     /// <summary>The entities that reveal the fog of war around them.</summary>
     public partial class FogOfWar
     {
-        /// <summary>Sight range of a caster without a SightComponent.</summary>
-        public const int SightRadius = 8;
         private readonly List<Entity> _casters = new();
+
         public IReadOnlyList<Entity> VisionCasters => _casters;
         public void RegisterVisionCaster(Entity caster) { if (caster != null && !_casters.Contains(caster)) _casters.Add(caster); }
         public void UnregisterVisionCaster(Entity caster) => _casters.Remove(caster);
-        /// <summary>Within sight range (tiles, square) of a spawned caster.</summary>
-        public bool IsVisible(Vector3I tile) => _casters.Any(c => !c.IsDestroyed && c.IsSpawned
-            && Math.Max(Math.Abs(c.PositionWorld.ToMapSpace().X - tile.X), Math.Abs(c.PositionWorld.ToMapSpace().Z - tile.Z))
-               <= (c.TryGetComponent<SightComponent>(out var s) ? s.Range : SightRadius));
+
     }
 }

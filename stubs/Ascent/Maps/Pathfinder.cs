@@ -65,13 +65,6 @@ namespace Ascent.Maps.Pathfinder
         public bool Reachable(Vector3I start, Vector3I target)
             => GetFullPath(start, target, PathEndBehavior.ReachTarget, null).found;
 
-        /// <summary>Every tile reachable from start, by walking.</summary>
-        public HashSet<Vector3I> ReachableTiles(Vector3I start)
-        {
-            var seen = new HashSet<Vector3I>();
-            Search(Flat(start), t => { seen.Add(t); return false; });
-            return seen;
-        }
 
         /// <summary>Breadth-first search; every step costs one tick, diagonal or not. Diagonal steps may not cut a
         /// blocked corner. A tile that blocks walking is entered only if it is the allowed last step.</summary>

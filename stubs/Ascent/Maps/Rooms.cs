@@ -13,7 +13,7 @@ namespace Ascent.Maps
         public bool IsOutdoors { get; }
         public Room(int id, HashSet<Vector3I> tiles, bool outdoors) { Id = id; _tiles = tiles; IsOutdoors = outdoors; }
         public IEnumerable<Vector3I> Tiles() => _tiles;
-        public int TileCount => _tiles.Count;
+
         public bool Contains(Vector3I tile) => _tiles.Contains(tile);
         public override string ToString() => $"Room#{Id}({_tiles.Count} tiles{(IsOutdoors ? ", outdoors" : "")})";
     }
@@ -33,7 +33,7 @@ namespace Ascent.Maps
         private bool _dirty = true;
         public RoomManager(Map map) { _map = map; }
 
-        public IReadOnlyList<Room> Rooms { get { UpdateDirtyPositions(false); return _rooms; } }
+
         public void MarkDirty() => _dirty = true;
 
         public bool TryGetRoomData(Vector3I tile, out RoomData data)

@@ -21,7 +21,8 @@ namespace Ascent.UI
     public static partial class WidgetMaker
     {
         public enum Orientation { Horizontal, Vertical }
-        public enum ButtonSize { Fit, Small, Medium, Large }
+        public enum ButtonSize { Fit, Medium }
+
 
         static readonly ConditionalWeakTable<Node, Widget> _widgets = new();
 

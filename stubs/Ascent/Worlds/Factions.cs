@@ -57,8 +57,6 @@ namespace Ascent.Worlds
 
         public bool IsRelationshipHostile(FactionDec a, FactionDec b) => GetRelationship(a, b) == FactionRelationship.Hostile;
 
-        /// <summary>Hostile in the active world's relations (false with no world).</summary>
-        public static bool AreHostile(FactionDec a, FactionDec b) => World.Active?.FactionManager.IsRelationshipHostile(a, b) ?? false;
 
         internal IEnumerable<KeyValuePair<(FactionDec, FactionDec), int>> Explicit => _set;
 

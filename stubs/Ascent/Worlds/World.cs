@@ -53,8 +53,7 @@ namespace Ascent.Worlds
         public int CompareTo(GameTime o) => TotalSeconds.CompareTo(o.TotalSeconds);
         public static bool operator <(GameTime a, GameTime b) => a.TotalSeconds < b.TotalSeconds;
         public static bool operator >(GameTime a, GameTime b) => a.TotalSeconds > b.TotalSeconds;
-        public static bool operator <=(GameTime a, GameTime b) => a.TotalSeconds <= b.TotalSeconds;
-        public static bool operator >=(GameTime a, GameTime b) => a.TotalSeconds >= b.TotalSeconds;
+
         public override string ToString() => $"day {Days} {Hour:00}:{(int)(TotalSeconds / 60) % 60:00}";
     }
 
@@ -65,7 +64,7 @@ namespace Ascent.Worlds
         private GameTime _now = new(StartSeconds);
         public GameTime CurrentTime => _now;
         public int CurrentHour => _now.Hour;
-        public int CurrentDay => _now.Days;
+
         public double TotalSeconds => _now.TotalSeconds;
         public float TimeScale { get; set; } = 1f;
         public void Advance(double seconds) => _now.TotalSeconds += seconds;
