@@ -191,7 +191,8 @@ namespace Example
                     if (a == null) { Console.WriteLine("no alert " + Rest(1)); return; }
                     Alerts.Click(a);
                     foreach (var x in Entities()) NameOf(x);
-                    Console.WriteLine("clicked alert " + a.Label + "; selected: " + string.Join(", ", Selection.Entities.Select(NameOf)));
+                    var cam = CameraManager.Position.ToMapSpace();
+                    Console.WriteLine("clicked alert " + a.Label + "; selected: " + string.Join(", ", Selection.Entities.Select(NameOf)) + $"; camera over ({cam.X},{cam.Z})");
                     break;
                 }
                 case "dialogs":

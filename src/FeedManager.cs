@@ -896,12 +896,12 @@ internal static class FeedManager
                     .Sum(x => x.StackCount);
             }
             catch { }
-            // Request counts start again from zero at each report.
-            _asks.Clear();
             ChainsMod.Log(
                 $"[feed-census] {World.Active?.Time?.CurrentHour:00}h · empty and unclaimed: " +
                 $"{string.Join(", ", empty.Select(Census))} · edible units on the map " +
                 $"{rations} · wardens — {string.Join(", ", wardens.Select(WardenCensus))}");
+            // Request counts start again from zero at each report.
+            _asks.Clear();
         }
         catch (Exception ex) { ChainsMod.Log("[feed-census] failed: " + ex.Message); }
     }

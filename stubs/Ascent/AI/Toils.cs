@@ -369,6 +369,7 @@ namespace Ascent.AI
     {
         public const float TendMinutes = 2f;
         private readonly Agent patient;
+        private bool holding;
         public ToilTend(Agent agent, Agent patient) : base(agent) { this.patient = patient; }
 
         public override bool DoWork(double deltaTime)
@@ -376,6 +377,13 @@ namespace Ascent.AI
             if (patient == null || patient.IsDestroyed) return Fail("no patient");
             if (patient != Agent && !TaskUtility.IsNextTo(Agent.PositionWorld.ToMapSpace(), patient.PositionWorld.ToMapSpace()))
                 return Fail("the patient is out of reach");
+            if (!holding && patient != Agent && !(patient.Health?.IsDowned ?? true) && patient.Tasks != null)
+            {
+                // A patient on their feet keeps still while being tended.
+                holding = true;
+                int ticks = (int)Math.Ceiling((TendMinutes - Progress) / Math.Max(1e-3, deltaTime)) + 1;
+                patient.Tasks.Insert(new TaskIdle(patient, patient.PositionWorld.ToMapSpace(), ticks));
+            }
             Progress += (float)deltaTime;
             if (Progress < TendMinutes) return false;
             (patient.Health as ComplexHealthTracker)?.TendAll();

@@ -1,4 +1,5 @@
 // Stand-in for the game's doors: the entity standing in each door tile ('+' in map text). Not the real game.
+using Ascent.Engine;
 using Ascent.Entities;
 
 namespace Ascent.Maps
@@ -12,6 +13,13 @@ namespace Ascent.Maps
     public partial class Door : StaticEntity
     {
         public Door(DoorDec dec) : base(dec) { }
+
+        /// <summary>A door taken away leaves an open doorway: its tile becomes floor.</summary>
+        protected override void OnDespawning()
+        {
+            var t = PositionWorld.ToMapSpace();
+            if (Map.GetTileAt(t)?.Kind == TileKind.Door) Map.SetTile(t.X, t.Z, TileKind.Floor);
+        }
 
         internal static DoorDec DefaultDec
         {
