@@ -30,13 +30,19 @@ namespace Example
             var subs = new Dictionary<string, List<Action<object>>>();
             long tick = 0;
             ModHooks.Tick += () => tick++;
+            // The loader keeps its mods' settings between starts, in a file of its own.
+            string keptFile = Path.Combine(Path.GetTempPath(), modId + ".loader.settings.json");
+            var kept = File.Exists(keptFile) ? JsonSerializer.Deserialize<Dictionary<string, double>>(File.ReadAllText(keptFile)) : new();
 
             ISetting Add(string key, string label, double value, Func<string, double?> parse, Func<double, string> show, Action onChanged)
             {
-                var s = new Setting { Value = value };
+                var s = new Setting { Value = kept.TryGetValue(key, out var k) ? k : value };
                 ModSettingsMenu.Add(key, label, () => show(s.Value), text =>
                 {
-                    if (parse(text) is double v) { s.Value = v; onChanged?.Invoke(); }
+                    if (parse(text) is not double v) return;
+                    s.Value = kept[key] = v;
+                    File.WriteAllText(keptFile, JsonSerializer.Serialize(kept));
+                    onChanged?.Invoke();
                 });
                 return s;
             }
