@@ -20,6 +20,7 @@ namespace Example
     {
         static readonly string LogPath = Path.Combine(Path.GetTempPath(), "ashchains.log");
         static long _logPos;
+        static int _heard;
 
         public static int Main(string[] args)
         {
@@ -91,6 +92,9 @@ namespace Example
 
         static void PrintLog()
         {
+            // What the game's audio played since the last command.
+            foreach (var clip in AudioManager.Played.Skip(_heard)) Console.WriteLine("  sound| " + clip);
+            _heard = AudioManager.Played.Count;
             if (!File.Exists(LogPath)) return;
             using var fs = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             if (fs.Length < _logPos) _logPos = 0;
