@@ -134,9 +134,11 @@ internal static class BedRoles
     /// </summary>
     public static void Prune()
     {
-        if (_roles.Count == 0) return;
         // Ordinal comparison matches the exact "x,y,z" keys that Key builds.
         var live = new HashSet<string>(AllBeds().Select(b => Key(Anchor(b))), StringComparer.Ordinal);
+        // A tile whose bed is gone is forgotten too, so a bed built there later is new.
+        _known.IntersectWith(live);
+        if (_roles.Count == 0) return;
         // Anchor-key MATCH is enough: an entry whose dec no longer matches is kept here
         foreach (var key in _roles.Keys.Where(k => !live.Contains(k)).ToList())
             _roles.Remove(key);

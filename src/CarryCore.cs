@@ -239,8 +239,10 @@ namespace AshChains
                     // never places and never re-issues its walk.
                     continue;   // Carry somewhere: STAND at the destination — don't arrive/place
                 }
-                // Arrived — adjacent / at the target tile?
-                if (TaskUtility.IsNextTo(carrierTile, targetTile))
+                // Arrived — adjacent / at the target tile? A carry into a cell arrives only
+                // once the carrier stands inside that cell (the approach tile is in it).
+                if (TaskUtility.IsNextTo(carrierTile, targetTile)
+                    && (job.Phase == 0 || job.Cell == null || job.Cell.Contains(carrierTile)))
                 {
                     if (job.Phase == 0)
                     {

@@ -62,6 +62,16 @@ namespace ChainsOfAsh.Tests
         }
 
         [Fact]
+        public void ABedRebuiltWhereAPrunedBedStoodIsNewAndTakesTheRoomsRole()
+        {
+            Play.NewGame(",,,,,,,,,,,,,,,,,,\n,,########,,,,,,,,\n,,#TB..B.#,,,,,,,,\n,,#......#,,,,,,,,\n,,#..C...#,,,,,,,,\n,,####+###,,,,,,,,\n,,,,,,,,,,,,,,,,,,\n");
+            Play.Do("tick 20", "open Bed#1 Bed", "click Prisoner", "select Bed#1", "dev Deconstruct", "tick 120");
+            Assert.Contains("new bed @ (4, 0, 2) built inside a prisoner room → Prisoner", Play.Do("select Table#1", "dev Build bed beside", "tick 15"));
+            Assert.Equal(BedRole.Prisoner, BedRoles.RoleOf(At(4, 2)));
+            Assert.DoesNotContain("Colonist beds in a prisoner room", Play.Do("alerts"));
+        }
+
+        [Fact]
         public void ColonistsSleepOnlyInBedsTheyMayUse()
         {
             // Room B holds the one bed left to colonists once room A is typed.

@@ -53,6 +53,18 @@ namespace ChainsOfAsh.Tests
         }
 
         [Fact]
+        public void ACaptureIntoASmallCellIsCarriedInsideBeforeItIsLaidInTheBed()
+        {
+            // The door touches the approach tile beside the bed.
+            Play.NewGame(",,,,,,,,,,\n,,#####,,,\n,,#B..#,,,\n,,#...#,,,\n,,##+##,,,\n,,,,,,,,,,\n,,,,C,,,,,\n,,,,,,,,,,\n,,,,H,,,,,\n,,,,,,,,,,\n");
+            Play.Do("open Bed#1 Bed", "click Prisoner", "dev Down nearest hostile", "order Mara Tomas Capture");
+            var log = Play.Do("tick 34");
+            Assert.DoesNotContain("refusing to place", log);
+            Assert.Contains("[bed] Tomas laid in single bed", log);
+            Assert.Same(Pawn("Tomas"), CaptiveState.OccupantOf(World.Active.ActiveMap.GetSpawnedEntities<Bed>().Single()));
+        }
+
+        [Fact]
         public void FailedSubdueTurnsTheTargetOnTheColonistAndLocksTheOrder()
         {
             Play.NewGame();

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Ascent.AI;
+using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.UI;
 using Ascent.Worlds;
@@ -99,6 +100,18 @@ namespace ChainsOfAsh.Tests
             string path = SavePath("escape");
             Play.Do("save " + path);
             Assert.Contains("re-adopted", Play.Do("load " + path, "tick"));
+        }
+
+        [Fact]
+        public void AwakeCaptivesStayInTheirCellAfterALoad()
+        {
+            Play.NewGame(Cell);
+            Play.Do("open Bed#1 Bed", "click Role_Prisoner", "dev Down nearest hostile", "dev Capture nearest downed");
+            Play.Do("select " + Captive().Name.ShortName, "dev Heal SELECTED", "dev Wake SELECTED", "tick 30");
+            string path = SavePath("awake");
+            Play.Do("save " + path, "load " + path);
+            Assert.DoesNotContain("ESCAPING", Play.Do("tick 40"));
+            Assert.InRange(Captive().PositionWorld.ToMapSpace().Z, 2, 3);
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace Ascent
 {
     public static class ModHooks
     {
-        /// <summary>Raised by World.Tick after every agent has run.</summary>
+        /// <summary>Raised by World.Tick before the agents run, so what the mods decide applies that tick.</summary>
         public static event Action Tick;
         /// <summary>Raised after the world was written to the save file at the given path.</summary>
         public static event Action<string> Saved;

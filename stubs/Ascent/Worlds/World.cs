@@ -24,19 +24,19 @@ namespace Ascent.Worlds
         public ExpeditionManager ExpeditionManager { get; } = new();
 
         /// <summary>One step of the game: the clock moves SecondsPerTick, every spawned agent on every map
-        /// runs, deferred despawns happen, the camera follows, then the mods' tick handlers run.</summary>
+        /// runs after the mods' tick handlers, deferred despawns happen, then the camera follows.</summary>
         public static void Tick()
         {
             var w = Active;
             if (w == null || w.Time.TimeScale <= 0f) return;
             w.Time.Advance(SecondsPerTick);
+            ModHooks.RaiseTick();
+            EntitySpawner.FlushDeferred();
             foreach (var map in w.Maps.ToList())
                 foreach (var agent in map.Entities.OfType<Agent>().ToList())
                     if (agent.IsSpawned && agent.Map == map) agent.Tick();
             EntitySpawner.FlushDeferred();
             CameraManager.UpdateFollow();
-            ModHooks.RaiseTick();
-            EntitySpawner.FlushDeferred();
         }
     }
 
