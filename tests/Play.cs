@@ -7,6 +7,20 @@ using Xunit;
 
 namespace ChainsOfAsh.Tests
 {
+    /// <summary>The tests' own temp folder, made fresh and set before anything reads the temp path,
+    /// so the mod's log, dev file and settings of a run stay out of the user's temp folder.</summary>
+    static class OwnTemp
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Set()
+        {
+            string temp = Path.Combine(AppContext.BaseDirectory, "tmp");
+            if (Directory.Exists(temp)) Directory.Delete(temp, true);
+            Directory.CreateDirectory(temp);
+            Environment.SetEnvironmentVariable("TMPDIR", temp);
+        }
+    }
+
     /// <summary>
     /// Plays the example as a person would: the mod loads once per process (a second start
     /// stands down), each test starts a new game on a map and types commands; what the example

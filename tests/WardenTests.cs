@@ -66,8 +66,11 @@ namespace ChainsOfAsh.Tests
         {
             Captive(awake: false);
             Assert.Contains("Tomas claimed", Play.Do("dev Empty SELECTED", "tick"));
-            Pawn("Tomas").Needs.SetNormalizedValue(NeedDecOf.Food, 0.1f);
+            // Too hungry to claim a feed run (0.42) yet hungry enough to eat: he eats, then feeds.
+            Pawn("Tomas").Needs.SetNormalizedValue(NeedDecOf.Food, 0.4f);
             Assert.Contains("aborted (warden went to eat — captive back on the board)", Play.Do("tick 10"));
+            Assert.Contains("Tomas claimed", Play.Do("tick 60"));
+            Assert.True(Food(Pawn("Tomas")) > 0.42f);
         }
 
         [Fact]

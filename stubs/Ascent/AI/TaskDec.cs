@@ -60,7 +60,8 @@ namespace Ascent.AI
     /// people only: others do not help themselves to the colony's food).</summary>
     public partial class TaskWorker_Eat : TaskWorker
     {
-        public const float HungryBelow = 0.3f;
+        /// <summary>Above the mod's 0.42 at which a warden keeps their food for themselves, so a warden too hungry to feed eats first.</summary>
+        public const float HungryBelow = 0.45f;
 
         public override bool TryGetTaskFor(Agent agent, out Task task)
         {
