@@ -50,7 +50,10 @@ namespace Example
             _logPos = File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0;
             DevConsole.Enabled = dev;
             _ = new GameUI();
-            // Mods load before the game starts, so their patches see the game's own start.
+            // Mods load before the game starts, so their patches see the game's own start. The mod's
+            // folder (the parent of its Assemblies) gives its content first.
+            ArchitectUtility.LoadModDecs(Path.GetFullPath(Path.Combine(
+                Path.GetDirectoryName(typeof(AshChains.Native.Bootstrap).Assembly.Location)!, "..")));
             if (loader)
             {
                 RenriMex.NativeKit.Shared.DevSession = dev;

@@ -146,8 +146,6 @@ namespace Ascent.Entities
             var human = Make<EntityDec>("Human"); human.Label = "human";
             var bed = Make<BedDec>("SingleBed"); bed.Label = "single bed"; bed.MaxHealth = 80f; bed.ObstructsNavigation = true;
             bed.Stats[rest] = 0.8f; bed.SleepSpot = new Vector3(0f, 0.4f, 0f);
-            var cell = Make<BedDec>("AshPrisonCell"); cell.Label = "prison cell"; cell.MaxHealth = 120f; cell.ObstructsNavigation = true;
-            cell.Stats[rest] = 0.5f; cell.SleepSpot = bed.SleepSpot;
             var table = Make<StaticEntityDec>("Table"); table.Label = "table"; table.IsEatSurface = true; table.ObstructsNavigation = true;
             var chair = Make<StaticEntityDec>("Chair"); chair.Label = "chair"; chair.IsSittable = true;
             var ration = Make<ItemDec>("Ration"); ration.Label = "ration"; ration.StackLimit = 25; ration.Nutrition = 0.3f; ration.MaxHealth = 5f;
