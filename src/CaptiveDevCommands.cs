@@ -463,6 +463,14 @@ namespace AshChains
 		{
 			if (!(NearestCaptive() is Human cap)) { ChainsMod.Log("[dev] no captive to carry"); return; }
 			if (!(PlayerAnchor() is Human anchor)) { ChainsMod.Log("[dev] no colonist for a destination"); return; }
+			// The destination is the anchor's tile.
+			CarryNearestCaptiveTo(anchor.PositionWorld.ToMapSpace());
+		}
+
+		/// <summary>Have the free colonist nearest the SELECTED captive carry them to a given tile.</summary>
+		public static void CarryNearestCaptiveTo(Vector3I dest)
+		{
+			if (!(NearestCaptive() is Human cap)) { ChainsMod.Log("[dev] no captive to carry"); return; }
 			var map = World.Active?.ActiveMap;
 			// The carrier must be a standing player pawn other than the captive itself, and the
 			// one closest to the captive is chosen.
@@ -471,21 +479,7 @@ namespace AshChains
 				.OrderBy(h => h.PositionWorld.DistanceSquaredTo(cap.PositionWorld))
 				.FirstOrDefault();
 			if (other == null) { ChainsMod.Log("[dev] no available colonist to carry"); return; }
-			// The destination is the anchor's tile. The two false flags mark a carry rather than
-			// the hold that HoldNearestCaptive starts.
-			CarryManager.StartJob(other, cap, anchor.PositionWorld.ToMapSpace(), false, false);
-		}
-
-		/// <summary>Have the free colonist nearest the SELECTED captive carry them to a given tile.</summary>
-		public static void CarryNearestCaptiveTo(Vector3I dest)
-		{
-			if (!(NearestCaptive() is Human cap)) { ChainsMod.Log("[dev] no captive to carry"); return; }
-			var map = World.Active?.ActiveMap;
-			var other = map == null ? null : map.GetSpawnedEntities<Human>()
-				.Where(h => h.Faction == FactionDecOf.Player && !(h.Health?.IsDowned ?? true) && h != cap)
-				.OrderBy(h => h.PositionWorld.DistanceSquaredTo(cap.PositionWorld))
-				.FirstOrDefault();
-			if (other == null) { ChainsMod.Log("[dev] no available colonist to carry"); return; }
+			// The two false flags mark a carry rather than the hold that HoldNearestCaptive starts.
 			CarryManager.StartJob(other, cap, dest, false, false);
 		}
 
