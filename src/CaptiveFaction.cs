@@ -59,5 +59,5 @@ public static class CaptiveFaction {
     }
 
     /// <summary>True if this faction is the captive faction.</summary>
-    public static bool Is(FactionDec f) => f != null && _dec != null && f == _dec;
+    public static bool Is(FactionDec f) => f != null && f == Dec.Database<FactionDec>.Get(DecName);
 }

@@ -273,7 +273,7 @@ namespace AshChains
                         job.Body.MoveTo(job.Carrier.PositionWorld);
 
                         // Walk to the destination (the approach tile beside the bed).
-                        if (!job.Hold) IssueMove(job, job.Dest.ToWorldSpace());
+                        IssueMove(job, job.Dest.ToWorldSpace());
                         // The re-issue count restarts for the second walk, so each phase gets up
                         // to MaxReissues re-issues of its own.
                         job.Reissues = 0;

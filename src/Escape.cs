@@ -337,9 +337,9 @@ internal static class Escape
                 }
                 else if (job.ArmAttempts++ < MaxArmAttempts)
                 {
+                    // Only the latest reservation is recorded, so an earlier one is released first.
+                    Unclaim(job);
                     ReservationManager.ReserveFor(weapon, escapee);
-                    // Only the latest reservation is recorded. If she already held one, it is
-                    // overwritten here without being released.
                     job.Claimed = weapon;
                     // A weapon added to Tried is skipped by later searches even if this grab
                     // fails. Each retry therefore aims at a different weapon.
@@ -361,6 +361,7 @@ internal static class Escape
                 // is spent, she walks with what she has.
                 if (ammo != null && job.AmmoAttempts++ < MaxArmAttempts)
                 {
+                    Unclaim(job);
                     ReservationManager.ReserveFor(ammo, escapee);
                     job.Claimed = ammo;
                     job.Tried.Add(ammo);

@@ -60,7 +60,8 @@ namespace AshChains
                 // Removals first — a tile whose room went away must not linger.
                 foreach (var stale in _tiles.Keys.Where(t => !wanted.ContainsKey(t)).ToList())
                 {
-                    _tiles[stale].QueueFree();
+                    if (GodotObject.IsInstanceValid(_tiles[stale]))
+                        _tiles[stale].QueueFree();
                     _tiles.Remove(stale);
                 }
                 // Tiles are freed even when none is wanted, but the emptied root node stays.
@@ -71,7 +72,7 @@ namespace AshChains
                     return;
                 foreach (var kv in wanted)
                 {
-                    if (!_tiles.TryGetValue(kv.Key, out var sp))
+                    if (!_tiles.TryGetValue(kv.Key, out var sp) || !GodotObject.IsInstanceValid(sp))
                     {
                         var world = VectorExtensions.ToWorldSpace(kv.Key);
                         // Raised slightly above the tile so the sprite isn't hidden in the floor.

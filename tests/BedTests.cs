@@ -125,8 +125,11 @@ namespace ChainsOfAsh.Tests
         {
             Play.NewGame(Map.Replace("#P..B#", "#B...#"));
             Play.Do("open Bed#1 Bed", "click Prisoner", "tick 15");
-            var overlay = Enumerable.Range(0, GameRoot.MainNode.GetChildCount()).Select(GameRoot.MainNode.GetChild)
+            Node Overlay() => Enumerable.Range(0, GameRoot.MainNode.GetChildCount()).Select(GameRoot.MainNode.GetChild)
                 .Single(n => n.Name == "AshChainsPrisonOverlay");
+            Overlay().QueueFree(); // a scene change frees the layer with its tiles; the next refresh lays them again
+            Play.Do("tick 15");
+            var overlay = Overlay();
             Assert.Equal(12, overlay.GetChildCount());
             Assert.Equal(new Color(0.95f, 0.45f, 0.08f, 0.16f), ((Sprite3D)overlay.GetChild(0)).Modulate);
             Assert.Contains("layer AshChainsPrisonOverlay: 12 tiles", Play.Do("show"));

@@ -1,9 +1,11 @@
 using System.IO;
 using System.Linq;
 using Ascent.Entities;
+using Ascent.Engine;
 using Ascent.Items;
 using Ascent.Worlds;
 using AshChains;
+using Godot;
 using Xunit;
 
 namespace ChainsOfAsh.Tests
@@ -39,6 +41,18 @@ namespace ChainsOfAsh.Tests
             Assert.False(CarryManager.IsCarrying(other));
             Assert.Contains("bones → ", Play.Do("dev Skeleton"));
             Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "aoa_skeleton.txt")));
+        }
+
+        [Fact]
+        public void AHoldCarryWalksToTheTileBesideTheBedAndStandsThere()
+        {
+            Play.NewGame(",,,,,,,\n,#####,\n,#.P.#,\n,#...#,\n,##+##,\n,,,C,,,\n,,,,,,,\n,H,,,,,\n");
+            Play.Do("dev Down nearest hostile", "order Mara Tomas Capture", "tick 80");
+            var mara = Pawn("Mara");
+            mara.MoveTo(new Vector3I(3, 0, 3).ToWorldSpace()); // beside the bed, not on the tile the carry approaches from
+            Play.Do("dev Hold", "tick 10");
+            Assert.True(CarryManager.IsCarrying(Pawn("Tomas")));
+            Assert.Equal(new Vector3I(2, 0, 2), mara.PositionWorld.ToMapSpace());
         }
 
         [Fact]
