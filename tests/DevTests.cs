@@ -1,7 +1,7 @@
 using System.IO;
 using System.Linq;
-using Ascent.Entities;
 using Ascent.Engine;
+using Ascent.Entities;
 using Ascent.Items;
 using Ascent.Worlds;
 using AshChains;
