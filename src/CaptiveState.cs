@@ -195,23 +195,23 @@ public static partial class CaptiveState
             // Read before ChangeFaction, since afterwards the faction is the captive faction; a
             // failure leaves it null and the capture proceeds with an unknown origin.
             string? before = null;
-            try { before = ((Dec.Dec)((Agent)h).Faction!)?.DecName; } catch { }
+            try { before = h.Faction?.DecName; } catch { }
 
-            ((Agent)h).ChangeFaction(captiveFaction);
-            if (((Agent)h).Group != null)
+            h.ChangeFaction(captiveFaction);
+            if (h.Group != null)
             {
-                try { ((Agent)h).Group!.RemoveAgent((Agent)h); } catch { }
+                try { h.Group!.RemoveAgent(h); } catch { }
             }
 
             Disarm(h);
             _captives.Add(h);
-            ModSound.Shot(((Entity)h).PositionWorld, 0.9f, "chain_rattle_1", "chain_rattle_2");
-            ((Agent)h).ClearAllTasks();
+            ModSound.Shot(h.PositionWorld, 0.9f, "chain_rattle_1", "chain_rattle_2");
+            h.ClearAllTasks();
             PrisonVisibility.Register(h);
 
             // A human who already has a record keeps it and its resistance; only one without a
             // record gets InitialResistance.
-            if (!_records.TryGetValue((Agent)h, out var rec) || rec == null) _records[h] = rec = new CaptiveRecord { Resistance = InitialResistance(h) };
+            if (!_records.TryGetValue(h, out var rec) || rec == null) _records[h] = rec = new CaptiveRecord { Resistance = InitialResistance(h) };
             // Filled only when empty, so a record that already names an origin keeps it.
             if (string.IsNullOrEmpty(rec.OriginFaction)) rec.OriginFaction = before;
             // Restarts on every capture, which restarts the incapacity window in
@@ -257,7 +257,7 @@ public static partial class CaptiveState
             if (toFaction != null) a.ChangeFaction(toFaction);
             if (healUp)
             {
-                try { ((Entity)a).Health?.Restore(9999f); } catch { }
+                try { a.Health?.Restore(9999f); } catch { }
             }
             try { a.ClearAllTasks(); } catch { }
             ChainsMod.Log($"[release] {Name(a)} -> {toFaction?.DisplayName ?? "null"}");
@@ -301,11 +301,11 @@ public static partial class CaptiveState
     {
         try
         {
-            var t  = ((Entity)a!).PositionWorld.ToMapSpace();
+            var t  = a!.PositionWorld.ToMapSpace();
             var ok = CarryManager.NearestWalkable(t);
             // Moves only when the nearest walkable tile differs or he is off that tile's world
             // position, so a captive already standing on it is not nudged.
-            if (ok != t || ((Entity)a).PositionWorld != ok.ToWorldSpace()) ((Entity)a).MoveTo(ok.ToWorldSpace());
+            if (ok != t || a.PositionWorld != ok.ToWorldSpace()) a.MoveTo(ok.ToWorldSpace());
         }
         catch { /* best effort; the execution proceeds regardless */ }
     }
@@ -323,9 +323,9 @@ public static partial class CaptiveState
         // A colonist whose health tracker is null is excluded as well: the lifted negation gives
         // null, and null == true is false. Squared distance orders the same as true distance.
         return map.GetSpawnedEntities<Human>()
-                  .Where(h => h != null && h != to && ((Agent)h).Faction == FactionDecOf.Player
+                  .Where(h => h != null && h != to && h.Faction == FactionDecOf.Player
                               && !h.Health?.IsDowned == true)
-                  .OrderBy(h => ((Entity)h).PositionWorld.DistanceSquaredTo(((Entity)to).PositionWorld))
+                  .OrderBy(h => h.PositionWorld.DistanceSquaredTo(to.PositionWorld))
                   .FirstOrDefault();
     }
 
@@ -394,7 +394,7 @@ public static partial class CaptiveState
         // Adopt every captive-faction human on the active and home maps that the roster does not hold yet.
         foreach (var map in maps)
             foreach (var h in map.GetSpawnedEntities<Human>())
-                if (((Agent)h).Faction == faction && _captives.Add(h))
+                if (h.Faction == faction && _captives.Add(h))
                 {
                     // An existing record is kept; only a human without one draws from the staged
                     // save or the defaults.
@@ -501,7 +501,7 @@ public static partial class CaptiveState
         {
             // A JSON null yields a null blob; the blob?. accesses below pass null to BedRoles and
             // Escape instead of throwing.
-            var blob = (JsonSerializer.Deserialize<Blob>(info.Data) is { } b ? b : null);
+            var blob = JsonSerializer.Deserialize<Blob>(info.Data);
             // Only a non-empty ledger is staged; an empty one leaves _pendingRestore null.
             if (blob?.captives is {Count: > 0})
             {
@@ -523,8 +523,8 @@ public static partial class CaptiveState
         try
         {
             if (h == null) return null;
-            var name = ((Agent)h).Name?.FullName ?? "?";
-            var arch = ((Dec.Dec)h.Archetype)?.DecName ?? "?";
+            var name = h.Name?.FullName ?? "?";
+            var arch = h.Archetype?.DecName ?? "?";
             // NOT HairColor.ToString(): that formats floats, which need not round-trip exactly.
             var ap   = h.Appearance;
             var hair = ap?.HairColor.ToHtml(false) ?? "?";
@@ -532,7 +532,7 @@ public static partial class CaptiveState
             // Shape: full name, gender, archetype Dec name, then hair and skin as Godot hex
             // colours without alpha, joined by '|'; missing parts become "?", and any exception
             // gives null, which Save and RestoreOrDefault skip.
-            return $"{name}|{((Agent)h).Gender}|{arch}|{hair}|{skin}";
+            return $"{name}|{h.Gender}|{arch}|{hair}|{skin}";
         }
         catch { return null; }
     }
@@ -601,7 +601,7 @@ public static partial class CaptiveState
         FeedManager.CancelFor(a);
         // Unlike StepOffBed, the move is made without first checking whether he already stands
         // there.
-        try { ((Entity)a).MoveTo(CarryManager.NearestWalkable(((Entity)a).PositionWorld.ToMapSpace()).ToWorldSpace()); } catch { }
+        try { a.MoveTo(CarryManager.NearestWalkable(a.PositionWorld.ToMapSpace()).ToWorldSpace()); } catch { }
         _sanctioned.Add(a);
         ChainsMod.Log("[bleedout] ★ " + Name(a) + " has bled out — untreated. (Treat a prisoner to stop the bleeding.)");
     }
