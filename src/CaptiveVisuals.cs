@@ -37,8 +37,8 @@ internal static class Patch_NamePlate_CaptiveColor
             var t = TargetF.GetValue(__instance) as Entity;
             if (t == null || !CaptiveColor.IsCaptiveThing(t)) return;
             var c = CaptiveColor.Orange;
-            c.A = ((CanvasItem)__instance).Modulate.A;
-            ((CanvasItem)__instance).Modulate = c;
+            c.A = __instance.Modulate.A;
+            __instance.Modulate = c;
         }
         catch { }
     }

@@ -74,7 +74,7 @@ namespace AshChains
                 {
                     if (!_tiles.TryGetValue(kv.Key, out var sp) || !GodotObject.IsInstanceValid(sp))
                     {
-                        var world = VectorExtensions.ToWorldSpace(kv.Key);
+                        var world = kv.Key.ToWorldSpace();
                         // Raised slightly above the tile so the sprite isn't hidden in the floor.
                         world.Y += 0.06f;
                         sp = new Sprite3D

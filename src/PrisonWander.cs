@@ -32,14 +32,14 @@ namespace AshChains
         /// A random walkable tile of the captive's own room whose path stays inside the room,
         /// or null when no usable hop can be made.
         /// </summary>
-        public static System.Nullable<Vector3I> NextHop(Human captive)
+        public static Vector3I? NextHop(Human captive)
         {
             try
             {
                 var map = World.Active?.ActiveMap;
                 if (map == null || captive == null)
                     return null;
-                var here = VectorExtensions.ToMapSpace(captive.PositionWorld);
+                var here = captive.PositionWorld.ToMapSpace();
                 var room = RoomQuery.RoomAt(map, here);
                 if (room == null || !RoomQuery.IsEnclosed(room))
                     return null; // outdoor yard: the stock idle behaviour stands

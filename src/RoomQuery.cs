@@ -175,7 +175,7 @@ namespace AshChains
                 var tiles = new HashSet<Vector3I>(BedRoles.Footprint(bed));
                 return CaptiveState.All.OfType<Human>().FirstOrDefault(c =>
                     c != null && !c.IsDestroyed
-                    && tiles.Contains(VectorExtensions.ToMapSpace(c.PositionWorld)));
+                    && tiles.Contains(c.PositionWorld.ToMapSpace()));
             }
             catch
             {
