@@ -162,10 +162,10 @@ internal static class BedRoles
         var room = RoomQuery.RoomOf(bed);
         // Only an enclosed room spreads the role to its other beds. A null or open room means only
         // the clicked bed changes.
-        var clicked = RoomQuery.IsEnclosed(room);
+        var enclosed = RoomQuery.IsEnclosed(room);
         // enclosed room → every bed anchored in it; open bed → just itself. Members that
         // are fixed or not on the home map are skipped
-        var region = clicked ? RoomQuery.BedsIn(room!).ToList() : new List<Bed> { bed };
+        var region = enclosed ? RoomQuery.BedsIn(room!).ToList() : new List<Bed> { bed };
 
         foreach (var m in region)
         {
@@ -221,7 +221,7 @@ internal static class BedRoles
         if (bed?.Dec == null) return null;
         // This is checked before the home-map test, so a prison cell counts as a prisoner bed on
         // any map, even though cells never get an entry in the roles table.
-        if (bed.Dec.DecName == "AshPrisonCell") return BedRole.Prisoner;   // fixed cells: the dec IS the role
+        if (bed.Dec.DecName == PrisonCell.DecName) return BedRole.Prisoner;   // fixed cells: the dec IS the role
         if (!OnHomeMap(bed)) return null;
         // An entry whose dec no longer matches the bed on that tile is ignored and not treated as
         // a role. Prune keeps such entries, and here they simply have no effect.
@@ -239,7 +239,7 @@ internal static class BedRoles
     /// <summary>Pre-built cells are fixed prisonward: not reassignable, and room-wide
     /// assignment passes over them.</summary>
     public static bool IsFixed(Bed bed) =>
-        bed?.Dec != null && bed.Dec.DecName == "AshPrisonCell";
+        bed?.Dec != null && bed.Dec.DecName == PrisonCell.DecName;
 
     /// <summary>Does this bed's room also hold game-built prison cells?</summary>
     public static bool RoomHasFixedCell(Bed bed) => RoomQuery.BedsIn(RoomQuery.RoomOf(bed)).Any(IsFixed);
