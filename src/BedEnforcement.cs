@@ -189,7 +189,7 @@ namespace AshChains
             return EntitySelector.GetSpawned<Bed>(b => RoomQuery.ColonistMayUse(b)
                                     && !ReservationManager.IsReservedBySomeoneElse(b, agent)
                                     && agent.PathFinder.IsPathReachable(b.PositionWorld,
-                                            global::Ascent.Maps.Pathfinder.PathEndBehavior.CanStandOnTargetPosition))
+                                            Ascent.Maps.Pathfinder.PathEndBehavior.CanStandOnTargetPosition))
                         .OrderByDescending(b => b.Stats.GetValue(StatDecOf.RestQuality))
                         .FirstOrDefault();
         }
