@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using RenriMex.NativeKit;
@@ -229,7 +230,7 @@ public static class ChainsMod
         catch (Exception e) { buf.Add("(this section failed: " + e.Message + ")"); }
         finally { _capture = prior; }
         // Six is the length of "[dev] "; only a prefix at the very start of a line is removed.
-        return string.Join(Environment.NewLine, System.Linq.Enumerable.Select(
-            buf, l => l.StartsWith("[dev] ") ? l.Substring(6) : l));   // drop the `[dev] ` prefix
+        return string.Join(Environment.NewLine,
+            buf.Select(l => l.StartsWith("[dev] ") ? l.Substring(6) : l));   // drop the `[dev] ` prefix
     }
 }

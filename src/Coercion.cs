@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Godot;
 using Ascent.Entities;
 using Ascent.Maps;
@@ -167,8 +168,7 @@ internal static class Coercion
             // Skip destinations that are already available.
             var seen = expeditions.AvailableDestinations;
             // A destination counts as known when any available entry's Dec is the same instance.
-            var fresh = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(all, d =>
-                d is not null && System.Linq.Enumerable.All(seen, a => a.Dec != d)));
+            var fresh = all.Where(d => d is not null && seen.All(a => a.Dec != d)).ToArray();
             // The random range includes both ends, so fresh.Length - 1 is the last valid index.
             return fresh.Length == 0 ? null : fresh[GD.RandRange(0, fresh.Length - 1)];
         }
