@@ -243,7 +243,7 @@ internal static class Escape
             if (origin != null && manager != null &&
                 manager.GetRelationship(origin, FactionDecOf.Player) ==
                     FactionRelationship.Hostile &&
-                !string.Equals(origin.DecName, "AshHostile", StringComparison.Ordinal))
+                !string.Equals(origin.DecName, CaptiveDevCommands.HostileDecName, StringComparison.Ordinal))
             {
                 return origin;
             }
@@ -408,7 +408,7 @@ internal static class Escape
         try
         {
             Vector3I start = e.PositionWorld.ToMapSpace();
-            System.Collections.Generic.List<Vector3I> path = map.Pathfinder.GetFullPath(
+            List<Vector3I> path = map.Pathfinder.GetFullPath(
                 start,
                 border,
                 pathEnd: Pathfinder.PathEndBehavior.ReachTarget,
