@@ -47,12 +47,12 @@ internal static class CarryManager
         return true;
     }
 
-    public static bool StartJob(Agent carrier, Human captive, Godot.Vector3I dest, bool hold = false,
-                                bool captureOnArrival = false, HashSet<Godot.Vector3I> cell = null)
+    public static bool StartJob(Agent carrier, Human captive, Vector3I dest, bool hold = false,
+                                bool captureOnArrival = false, HashSet<Vector3I> cell = null)
         => Start(carrier, captive, dest, hold, captureOnArrival, cell) != null;
 
-    private static CarryJob Start(Agent carrier, Human captive, Godot.Vector3I dest, bool hold,
-                                  bool captureOnArrival, HashSet<Godot.Vector3I> cell)
+    private static CarryJob Start(Agent carrier, Human captive, Vector3I dest, bool hold,
+                                  bool captureOnArrival, HashSet<Vector3I> cell)
     {
         if (carrier == null || captive == null) return null;
         // An ordinary carry needs a target that is already a captive. A capture walk instead needs
@@ -82,7 +82,7 @@ internal static class CarryManager
     }
 
     /// The bed piece's own room, as a set — or null if the bed is not in an enclosed room.
-    private static HashSet<Godot.Vector3I> RoomTilesOf(Bed bed)
+    private static HashSet<Vector3I> RoomTilesOf(Bed bed)
     {
         try
         {
@@ -90,7 +90,7 @@ internal static class CarryManager
             if (room == null || !RoomQuery.IsEnclosed(room)) return null;
             // Any failure during the room lookup returns null, which means the bed is treated as
             // not walled in.
-            return new HashSet<Godot.Vector3I>(room.Tiles());
+            return new HashSet<Vector3I>(room.Tiles());
         }
         catch { return null; }
     }
@@ -144,10 +144,10 @@ internal static class CarryManager
         CarryCore.OnTick();
     }
 
-    internal static bool Walkable(Map map, Godot.Vector3I t)
+    internal static bool Walkable(Map map, Vector3I t)
         => CarryCore.Walkable(map, t);
 
-    public static Godot.Vector3I NearestWalkable(Godot.Vector3I tile)
+    public static Vector3I NearestWalkable(Vector3I tile)
         => CarryCore.NearestWalkable(tile);
 
     public static void CancelFor(Agent captive) => CarryCore.CancelFor(captive);

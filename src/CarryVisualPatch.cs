@@ -51,7 +51,7 @@ namespace AshChains
         /// this lookup per renderer per frame.</summary>
         public static Node3D GetCarrierRoot(Agent carrier)
         {
-            var cr = (carrier?.Renderer) as RigRenderer;
+            var cr = carrier?.Renderer as RigRenderer;
             if (cr != null) return RenderNodeF?.GetValue(cr) as Node3D;
             return null;
         }
