@@ -27,7 +27,7 @@ internal static class CaptureDevFile
     /// The name is fixed, so only one pending command can exist at a time. Writing the file again
     /// replaces any command not yet consumed.
     /// </summary>
-    private static readonly string File_ = Path.Combine(Path.GetTempPath(), "ashchains.capturedev");
+    private static readonly string CommandFile = Path.Combine(Path.GetTempPath(), "ashchains.capturedev");
 
     internal static void OnTick()
     {
@@ -35,12 +35,12 @@ internal static class CaptureDevFile
         {
             // The existence check comes first, so an idle tick costs a single filesystem call.
             // Outside a dev session the file is left in place, unread.
-            if (!File.Exists(File_) || !ChainsMod.IsDevSession) return;
-            var text = File.ReadAllText(File_).Trim();
+            if (!File.Exists(CommandFile) || !ChainsMod.IsDevSession) return;
+            var text = File.ReadAllText(CommandFile).Trim();
             // The file is deleted before the map check and before dispatch. A command written
             // while no map is active is therefore dropped, and a command that throws is still
             // consumed.
-            File.Delete(File_);
+            File.Delete(CommandFile);
             // Runs of spaces collapse, so "carryto  12   40" still yields exactly three words.
             var parts = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var map = World.Active?.ActiveMap;
@@ -74,11 +74,11 @@ internal static class CaptureDevFile
                     {
                         // The optional fourth word is the zoom, which defaults to 0.5 when it is
                         // absent or not a number.
-                        var cz2 = parts.Length > 3 && float.TryParse(parts[3], System.Globalization.NumberStyles.Float,
+                        var zoom = parts.Length > 3 && float.TryParse(parts[3], System.Globalization.NumberStyles.Float,
                             System.Globalization.CultureInfo.InvariantCulture, out var zz) ? zz : 0.5f;
                         Ascent.Maps.CameraManager.OverridePositionAndRotation(
-                            new Godot.Vector3I(cx, map.GetTerrainHeightAtPosition(cx, cz), cz).ToWorldSpace(), null, cz2, true);
-                        ChainsMod.Log($"[capdev] camera over ({cx}, {cz}) zoom {cz2}");
+                            new Godot.Vector3I(cx, map.GetTerrainHeightAtPosition(cx, cz), cz).ToWorldSpace(), null, zoom, true);
+                        ChainsMod.Log($"[capdev] camera over ({cx}, {cz}) zoom {zoom}");
                     }
                     return;
                 case "carryclear": CaptiveDevCommands.ClearCarries(); return;
@@ -109,7 +109,7 @@ internal static class CaptureDevFile
                 foreach (var h in map.GetSpawnedEntities<Human>().Where(h => h.Faction == FactionDecOf.Player))
                     ChainsMod.Log($"[capdev] colonist {h.ShortNameOrLabel} at {h.PositionWorld.ToMapSpace()}");
                 foreach (var b in map.GetSpawnedEntities<Bed>())
-                    ChainsMod.Log($"[capdev] bed {(b.Dec as Dec.Dec)?.DecName} at {b.PositionWorld.ToMapSpace()} walled={RoomQuery.IsInEnclosedRoom(b)} free={RoomQuery.IsFree(b)} role={BedRoles.RoleOf(b)}");
+                    ChainsMod.Log($"[capdev] bed {b.Dec?.DecName} at {b.PositionWorld.ToMapSpace()} walled={RoomQuery.IsInEnclosedRoom(b)} free={RoomQuery.IsFree(b)} role={BedRoles.RoleOf(b)}");
                 return;
             }
             // "bed x z" places a SingleBed on the terrain at that column. Input that does not
