@@ -295,8 +295,7 @@ namespace AshChains
                     // idling is NOT an override ⇒ re-issue the order (cheap, same
                     // tick) rather than abort.
                     bool realOverride = Overridden(job);
-                    Task curT = job.Carrier.ActiveTask;
-                    ChainsMod.Log($"[carry] {job.Word} interrupted: active={curT?.GetType().Name ?? "null"} " +
+                    ChainsMod.Log($"[carry] {job.Word} interrupted: active={job.Carrier.ActiveTask?.GetType().Name ?? "null"} " +
                                   $"foreignOrder={job.ForeignOrder} drafted={job.Carrier.Combat?.IsDrafted} reissues={job.Reissues} " +
                                   $"-> {(realOverride ? "ABORT (real override)" : "re-issue")}");
                     if (realOverride)
@@ -372,7 +371,7 @@ namespace AshChains
                     {
                         // Only the ring at exactly distance r is checked, so r=1 tries 8 tiles and
                         // r=4 tries 32, nearest rings first.
-                        if (System.Math.Max(System.Math.Abs(x), System.Math.Abs(z)) != r) continue;
+                        if (Math.Max(Math.Abs(x), Math.Abs(z)) != r) continue;
                         Vector3I cand = new Vector3I(tile.X + x, tile.Y, tile.Z + z);
                         // The candidate takes the terrain height at its column, so a tile one step
                         // up or down is still found; the bed's own Y is ignored.
