@@ -65,19 +65,17 @@ internal sealed class AshOrderWorker : TaskWorker
             // The bed offers Execute only while it has an occupant and the clicking agent is a
             // Human.
             var occupant = CaptiveState.OccupantOf(bedTgt);
-            if (occupant is not null && agent is Human exHost)
+            if (occupant is not null && agent is Human bedExecutioner)
             {
-                // Locals are copied so each button's lambdas hold this bed's occupant and agent.
-                var vic = occupant; var ex = exHost;
                 yield return new ButtonData
                 {
                     Label = "Execute prisoner",
                     OnClick = () =>
                     {
-                        try { Orders.Give(ex, new TaskExecute(ex, vic)); }
-                        catch (System.Exception e2) { ChainsMod.Log("[order] execute (via bed) failed: " + e2.Message); }
+                        try { Orders.Give(bedExecutioner, new TaskExecute(bedExecutioner, occupant)); }
+                        catch (System.Exception e) { ChainsMod.Log("[order] execute (via bed) failed: " + e.Message); }
                     },
-                    ShouldDisable = () => !CaptiveState.IsCaptive(vic),
+                    ShouldDisable = () => !CaptiveState.IsCaptive(occupant),
                 };
             }
         }
@@ -90,10 +88,10 @@ internal sealed class AshOrderWorker : TaskWorker
         if (!captive && tgt.Faction != FactionDecOf.Player
             && ((tgt.Health?.IsDowned ?? false) || Subdue.IsImpaired(tgt)))
         {
-            var victim = tgt; var car = agent as Human;
+            var colonist = agent as Human;
             // Worked out once, when the menu is built, only to pick the label note; OnClick and
             // ShouldDisable look the bed up again.
-            bool hasRoom = ChainsOrders.FreePrisonerBed(victim.PositionWorld) is not null;
+            bool hasRoom = ChainsOrders.FreePrisonerBed(tgt.PositionWorld) is not null;
             // A target that is still attacking takes the first note even when a bed is free.
             string roomNote = Subdue.IsAttacking(tgt)
                 ? " (they're fighting back — put them down first)"
@@ -102,33 +100,32 @@ internal sealed class AshOrderWorker : TaskWorker
             string verb = Subdue.NeedsCheck(tgt) ? "Subdue " : "Capture ";
             yield return new ButtonData
             {
-                Label = verb + victim.ShortNameOrLabel + roomNote,
+                Label = verb + tgt.ShortNameOrLabel + roomNote,
                 OnClick = () =>
                 {
                     try
                     {
-                        var bed = ChainsOrders.FreePrisonerBed(victim.PositionWorld);
+                        var bed = ChainsOrders.FreePrisonerBed(tgt.PositionWorld);
                         if (bed is null) { ChainsMod.Log("[order] capture: no free prisoner bed"); return; }
                         // A null health tracker counts as downed, so a carrier with no health
                         // cannot take the job.
-                        if (car is null || car == victim || car.Faction != FactionDecOf.Player
-                            || (car.Health?.IsDowned ?? true)) { ChainsMod.Log("[order] capture: no valid colonist to go and get them"); return; }
-                        CarryManager.StartJobToBed(car, victim, bed, captureOnArrival: true);
+                        if (colonist is null || colonist == tgt || colonist.Faction != FactionDecOf.Player
+                            || (colonist.Health?.IsDowned ?? true)) { ChainsMod.Log("[order] capture: no valid colonist to go and get them"); return; }
+                        CarryManager.StartJobToBed(colonist, tgt, bed, captureOnArrival: true);
                     }
                     catch (System.Exception e) { ChainsMod.Log("[order] capture failed: " + e.Message); }
                 },
-                ShouldDisable = () => CaptiveState.IsCaptive(victim) || !Subdue.CanTarget(tgt)
-                    || ChainsOrders.FreePrisonerBed(victim.PositionWorld) is null || car is null
-                    || !car.PathFinder.IsPathReachable(victim.PositionWorld, Pathfinder.PathEndBehavior.StopAdjacent),
+                ShouldDisable = () => CaptiveState.IsCaptive(tgt) || !Subdue.CanTarget(tgt)
+                    || ChainsOrders.FreePrisonerBed(tgt.PositionWorld) is null || colonist is null
+                    || !colonist.PathFinder.IsPathReachable(tgt.PositionWorld, Pathfinder.PathEndBehavior.StopAdjacent),
             };
         }
 
         // Carry-to-prison — a captive, carried by a standing player pawn.
-        if (captive && agent is Human host && host != tgt
-            && host.Faction == FactionDecOf.Player
-            && !(host.Health?.IsDowned ?? true))
+        if (captive && agent is Human carrier && carrier != tgt
+            && carrier.Faction == FactionDecOf.Player
+            && !(carrier.Health?.IsDowned ?? true))
         {
-            var cap = tgt; var carrier = host;
             yield return new ButtonData
             {
                 Label = "Carry to prison",
@@ -136,39 +133,35 @@ internal sealed class AshOrderWorker : TaskWorker
                 {
                     try
                     {
-                        var bed = ChainsOrders.FreePrisonerBed(cap.PositionWorld);
+                        var bed = ChainsOrders.FreePrisonerBed(tgt.PositionWorld);
                         if (bed is null) { ChainsMod.Log("[order] carry: no free prisoner bed"); return; }
-                        CarryManager.StartJobToBed(carrier, cap, bed);
+                        CarryManager.StartJobToBed(carrier, tgt, bed);
                     }
                     catch (System.Exception e) { ChainsMod.Log("[order] carry failed: " + e.Message); }
                 },
-                ShouldDisable = () => ChainsOrders.FreePrisonerBed(cap.PositionWorld) is null,
+                ShouldDisable = () => ChainsOrders.FreePrisonerBed(tgt.PositionWorld) is null,
             };
         }
 
         // Execute — the acting pawn is ordered to execute the captive.
-        if (captive && agent is Human exHost2)
+        if (captive && agent is Human executioner)
         {
-            Human carrier = exHost2;
-            var cap = tgt; var ex = carrier;
             yield return new ButtonData
             {
                 Label = "Execute prisoner",
                 OnClick = () =>
                 {
-                    try { Orders.Give(ex, new TaskExecute(ex, cap)); }
+                    try { Orders.Give(executioner, new TaskExecute(executioner, tgt)); }
                     catch (System.Exception e) { ChainsMod.Log("[order] execute failed: " + e.Message); }
                 },
-                ShouldDisable = () => !CaptiveState.IsCaptive(cap),
+                ShouldDisable = () => !CaptiveState.IsCaptive(tgt),
             };
         }
 
         // A pawn carrying a prisoner offers executing the one they carry.
-        var displayCarrier = CarryManager.CarriedBy(tgt);
-        if (displayCarrier is not null)
+        var carried = CarryManager.CarriedBy(tgt);
+        if (carried is not null)
         {
-            Human vic = displayCarrier;
-            Human carrier = tgt;
             yield return new ButtonData
             {
                 Label = "Execute carried prisoner",
@@ -176,10 +169,10 @@ internal sealed class AshOrderWorker : TaskWorker
                 {
                     // The carry job is cancelled first, so the carrier is free to take the execute
                     // order.
-                    try { CarryManager.CancelFor(vic); Orders.Give(carrier, new TaskExecute(carrier, vic)); }
+                    try { CarryManager.CancelFor(carried); Orders.Give(tgt, new TaskExecute(tgt, carried)); }
                     catch (System.Exception e) { ChainsMod.Log("[order] execute-carried failed: " + e.Message); }
                 },
-                ShouldDisable = () => !CaptiveState.IsCaptive(vic),
+                ShouldDisable = () => !CaptiveState.IsCaptive(carried),
             };
         }
     }
