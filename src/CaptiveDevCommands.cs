@@ -37,12 +37,12 @@ namespace AshChains
 		{
 			var map = World.Active?.ActiveMap;
 			if (map == null) return null;
-			var cap = CaptiveFaction.Get();
+			var captiveFaction = CaptiveFaction.Get();
 			// With no player pawn, distance is measured from the world origin, so "nearest" is
 			// then relative to (0,0,0).
 			Vector3 origin = PlayerAnchor()?.PositionWorld ?? Vector3.Zero;
 			return map.GetSpawnedEntities<Human>()
-				.Where(h => h.Faction != FactionDecOf.Player && h.Faction != cap)
+				.Where(h => h.Faction != FactionDecOf.Player && h.Faction != captiveFaction)
 				.Where(h => !downedOnly || (h.Health?.IsDowned ?? false))
 				.OrderBy(h => h.PositionWorld.DistanceSquaredTo(origin))
 				.FirstOrDefault();
@@ -180,8 +180,7 @@ namespace AshChains
 				// Each walkable room tile is pathed from the captive's own tile. A tile counts as
 				// safe only if every step of its route stays inside the room, because a target
 				// inside the cell can still need a route that leaves it.
-				var r = map.Pathfinder.GetFullPath(here, t, Pathfinder.PathEndBehavior.TryAdjacent, h);
-				var path = r.pathMapSpace;
+				var path = map.Pathfinder.GetFullPath(here, t, Pathfinder.PathEndBehavior.TryAdjacent, h).pathMapSpace;
 				if (path == null || path.Count == 0) { unreachable++; continue; }
 				if (path.All(p => roomTiles.Contains(p))) safe++; else leaks++;
 			}
@@ -211,7 +210,7 @@ namespace AshChains
 			bool home = map == world.HomeMap;
 
 			// A zero result means there is no path out at all.
-			var exit = new Vector3I(0, 0, 0);
+			var exit = Vector3I.Zero;
 			try { exit = MapUtility.GetClosestReachableBorderMapPosition(here); }
 			catch {}
 			bool exitOk = exit != Vector3I.Zero;
@@ -309,9 +308,9 @@ namespace AshChains
 				// The subdue chance is mine / (mine + theirs), and it falls back to 100% when both
 				// grips are near zero to avoid dividing by zero. For example, mine 6 and theirs 2
 				// gives 75%.
-				float to = mine + theirs <= 0.001f ? 1f : mine / (mine + theirs);
+				float odds = mine + theirs <= 0.001f ? 1f : mine / (mine + theirs);
 				ChainsMod.Log($"[dev]   ODDS if {player.Name?.ShortName} grabs them: {mine:0.0} vs {theirs:0.0} " +
-					$"⇒ {to * 100f:0}% to subdue. Fail ⇒ they turn on {player.Name?.ShortName}.");
+					$"⇒ {odds * 100f:0}% to subdue. Fail ⇒ they turn on {player.Name?.ShortName}.");
 			}
 		}
 
@@ -357,12 +356,12 @@ namespace AshChains
 				var role = BedRoles.RoleOf(b);
 				var room = RoomQuery.RoomOf(b);
 				// An unenclosed room is reported as outdoors and never given a type.
-				var rt = room == null ? "no room" : !RoomQuery.IsEnclosed(room) ? "OUTDOORS (never typed)" : RoomQuery.TypeOf(room) + " room";
+				var roomText = room == null ? "no room" : !RoomQuery.IsEnclosed(room) ? "OUTDOORS (never typed)" : RoomQuery.TypeOf(room) + " room";
 				// Free or taken is shown only for prisoner beds; other roles leave the column
 				// blank.
 				var seat = role == BedRole.Prisoner ? (RoomQuery.IsFree(b) ? "free" : "taken") : "";
-				var colonist = RoomQuery.ColonistBlockReason(b);
-				ChainsMod.Log($"[dev] bed {b.ShortNameOrLabel} @ {BedRoles.Anchor(b)} — role={role} {rt} {seat} {colonist}");
+				var blocked = RoomQuery.ColonistBlockReason(b);
+				ChainsMod.Log($"[dev] bed {b.ShortNameOrLabel} @ {BedRoles.Anchor(b)} — role={role} {roomText} {seat} {blocked}");
 			}
 			ChainsMod.Log($"[dev] free prisoner bed: {(RoomQuery.AnyFreePrisonerBed() ? "YES" : "NO")}");
 		}
@@ -452,7 +451,7 @@ namespace AshChains
 		}
 
 		// ---------------------------------------------------------------
-		// P2 — carry QA
+		// Carry QA
 		// ---------------------------------------------------------------
 
 		/// <summary>
@@ -474,13 +473,13 @@ namespace AshChains
 			var map = World.Active?.ActiveMap;
 			// The carrier must be a standing player pawn other than the captive itself, and the
 			// one closest to the captive is chosen.
-			var other = map == null ? null : map.GetSpawnedEntities<Human>()
+			var carrier = map == null ? null : map.GetSpawnedEntities<Human>()
 				.Where(h => h.Faction == FactionDecOf.Player && !(h.Health?.IsDowned ?? true) && h != cap)
 				.OrderBy(h => h.PositionWorld.DistanceSquaredTo(cap.PositionWorld))
 				.FirstOrDefault();
-			if (other == null) { ChainsMod.Log("[dev] no available colonist to carry"); return; }
+			if (carrier == null) { ChainsMod.Log("[dev] no available colonist to carry"); return; }
 			// The two false flags mark a carry rather than the hold that HoldNearestCaptive starts.
-			CarryManager.StartJob(other, cap, dest, false, false);
+			CarryManager.StartJob(carrier, cap, dest, false, false);
 		}
 
 		/// <summary>Drop every outstanding carry job.</summary>
@@ -571,7 +570,7 @@ namespace AshChains
 		{
 			// When no captive exists, the player anchor is dumped instead, so the skeleton can be
 			// inspected without any prisoners.
-			Agent target = (Agent)NearestCaptive() ?? PlayerAnchor();
+			Agent target = NearestCaptive() ?? PlayerAnchor();
 			if (target == null) { ChainsMod.Log("[skeldump] no pawn"); return; }
 			DrapePosePatch.DumpSkeleton(target);
 		}
@@ -656,13 +655,13 @@ namespace AshChains
 			// hostile. After a relation change or a world switch, it is resolved again.
 			if (_hostile != null && fm != null && fm.IsRelationshipHostile(FactionDecOf.Player, _hostile)) return _hostile;
 			_hostile = null;
-			var cap = CaptiveFaction.Get();
+			var captiveFaction = CaptiveFaction.Get();
 			if (fm != null)
 			{
 				// The player, animal and captive factions are never chosen, even if their relation
 				// reads hostile.
 				_hostile = Database<FactionDec>.List.FirstOrDefault(f => f != null
-					&& f != FactionDecOf.Player && f != FactionDecOf.Animals && f != cap
+					&& f != FactionDecOf.Player && f != FactionDecOf.Animals && f != captiveFaction
 					&& fm.IsRelationshipHostile(FactionDecOf.Player, f));
 				if (_hostile != null) return _hostile;
 			}
@@ -766,7 +765,7 @@ namespace AshChains
 			catch (Exception e) { ChainsMod.Log("[chains] diagnosis failed: " + e.Message); }
 		}
 
-		private static string Section(string title, System.Action report) =>
-			System.Environment.NewLine + "-- " + title + " --" + System.Environment.NewLine + ChainsMod.Capture(report) + System.Environment.NewLine;
+		private static string Section(string title, Action report) =>
+			Environment.NewLine + "-- " + title + " --" + Environment.NewLine + ChainsMod.Capture(report) + Environment.NewLine;
 	}
 }
