@@ -41,7 +41,7 @@ internal static class FeedManager
     private const int MaxTicks = 9000;
 
     /// <summary>Game seconds between two starvation census reports.</summary>
-    private const double MaxJobGameSeconds = 7200;
+    private const double CensusIntervalSeconds = 7200;
 
     /// <summary>A captive is fed under 0.55 by day. From 17:00 the cut rises to
     /// <see cref="EveningFeedBelow"/> so everyone is properly full for the night.</summary>
@@ -611,7 +611,7 @@ internal static class FeedManager
 
         // The item is destroyed first and the slot cleared afterwards without a drop, so the
         // destroyed meal is not set down on the map.
-        Ascent.Entities.EntitySpawner.DestroyDeferred(carried);
+        EntitySpawner.DestroyDeferred(carried);
         ClearHauledWithoutDropping(warden);
 
         captive.Needs.AddValue(NeedDecOf.Food, give);
@@ -833,7 +833,7 @@ internal static class FeedManager
 
     // ---- Per tick ----------------------------------------------------------
 
-    /// <summary>At most once per <see cref="MaxJobGameSeconds"/>, logs every
+    /// <summary>At most once per <see cref="CensusIntervalSeconds"/>, logs every
     /// starving unclaimed captive together with each warden's state, how often
     /// they asked for work, what they can reach and the food on the map.</summary>
     private static void StarvingCensus()
@@ -842,14 +842,14 @@ internal static class FeedManager
         {
             // Nothing is reported when there are no captives or while time is paused.
             if (!CaptiveState.AnyCaptives || !Running()) return;
-            var census = World.Active?.ActiveMap;
-            if (census == null) return;
+            var map = World.Active?.ActiveMap;
+            if (map == null) return;
             double now = Now();
             // _censusAt starts at -1, so the first report may come at once; after that at least
             // 7200 game seconds must pass. The time is set only when a report is made, so a period
             // with no starving captives does not push back the next report.
-            if (_censusAt >= 0 && now - _censusAt < MaxJobGameSeconds) return;
-            var peeps = census.GetSpawnedEntities<Human>().ToList();
+            if (_censusAt >= 0 && now - _censusAt < CensusIntervalSeconds) return;
+            var peeps = map.GetSpawnedEntities<Human>().ToList();
             // Starving here means a food need under 0.1 with no run claimed for the captive.
             var empty = peeps.Where(c => c != null && !c.IsDestroyed &&
                                          CaptiveState.IsCaptive(c) && c.Needs != null &&
@@ -891,7 +891,7 @@ internal static class FeedManager
             {
                 // Sums the stack counts of all edible items, whoever can reach them; an error
                 // leaves the total at 0.
-                rations = Ascent.Entities.EntitySelector.GetSpawnedOrStoredItems(x =>
+                rations = EntitySelector.GetSpawnedOrStoredItems(x =>
                     x.HasComponent<EdibleComponent>() && NutritionOf(x) > 0)
                     .Sum(x => x.StackCount);
             }
