@@ -42,6 +42,3 @@ public sealed class CaptiveRecord {
     public float  Trauma        { get; set; }
     public double TraumaAt      { get; set; }
 }
-
-public static partial class CaptiveState {
-}

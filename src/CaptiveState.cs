@@ -24,7 +24,7 @@ namespace AshChains;
 /// The captive roster, and the single door into it. A captive is an agent on the captive faction, tracked
 /// here together with his record (resistance, mode, origin faction, time of capture).
 /// </summary>
-public static partial class CaptiveState
+public static class CaptiveState
 {
     /// <summary>
     /// Compared with the sidecar's stored version in Load; any other value makes Load ignore the
